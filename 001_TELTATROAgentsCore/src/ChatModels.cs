@@ -1,0 +1,46 @@
+using System;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace TELTATRO.Agents.Core;
+
+// Type is int in the C# models. Cast explicitly wherever a wire-format int
+// needs to land in a strongly-typed property.
+public enum ChatChunkType
+{
+    /// <summary>
+    /// The order is significant: casting a wire-format int to this enum relies on each member
+    /// keeping its position. Add new members at the end only.
+    /// </summary>
+    MessageStart,
+    TextDelta,
+    ToolUseStart,
+    ToolInputDelta,
+    ToolUseStop,
+    ThinkingStart,
+    ThinkingStop,
+    RedactedThinking,
+    Heartbeat,
+    MessageStop,
+}
+
+/// <summary>
+/// One streamed event. Which fields are set depends on Type; the others stay null or zero.
+/// </summary>
+public class ChatChunk
+{
+    public ChatChunkType Type { get; init; }
+    public string? TextDelta { get; init; }
+    public string? ToolUseID { get; init; }
+    public string? ToolName { get; init; }
+    public string? InputJson { get; init; }
+    public string? ThinkingText { get; init; }
+    public string? ThinkingSignature { get; init; }
+    public string? StopReason { get; init; }
+    public string? Model { get; init; }
+    /// <summary>
+    /// Token counts only carry values on the chunks that report usage; elsewhere they are zero.
+    /// </summary>
+    public int TokensIn { get; init; }
+    public int TokensOut { get; init; }
+}

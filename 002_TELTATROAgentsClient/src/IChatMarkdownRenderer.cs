@@ -1,0 +1,9 @@
+namespace TELTATRO.Agents.Client;
+
+public interface IChatMarkdownRenderer
+{
+    /// <summary>
+    /// Converts a piece of chat markdown into an HTML string.
+    /// </summary>
+    string ToHtml(string markdown);
+}

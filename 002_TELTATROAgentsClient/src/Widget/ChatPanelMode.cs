@@ -1,0 +1,24 @@
+namespace TELTATRO.Agents.Client.Widget
+{
+    /// <summary>
+    /// How a <see cref="AgentChatWidget"/> lays itself out.
+    ///  - Panel    : a floating bubble that toggles a chat panel (fixed size relative to the
+    ///               embedding host page) — the original widget layout.
+    ///  - FullPage : fills its container entirely (e.g. a full-page workbench layout) — no
+    ///               separate floating bubble, so the container choice alone decides the
+    ///               widget size.
+    ///
+    /// The selection lives in host-agnostic [Parameter] state (not a [CascadingParameter]);
+    /// it is a widget-view concern. The default is Panel so existing embeddings are
+    /// unaffected until they opt in.
+    /// </summary>
+    public enum ChatPanelMode
+    {
+        /// <summary>
+        /// Panel must stay first: as value 0 it is what an unset field holds, keeping existing
+        /// embeddings on the floating layout.
+        /// </summary>
+        Panel,
+        FullPage
+    }
+}

@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Markdig;
+using TELTATRO.Agents.Client.Widget.Models;
+using TELTATRO.Agents.Client.Widget.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace TELTATRO.Agents.Client.Widget;
+
+public partial class ChatPanelView : ComponentBase, IDisposable
+{
+    /// <summary>
+    /// Kept apart from _draftStore because null alone cannot tell "not looked up yet" from "no
+    /// store registered"; the flag records that the lookup already ran, even when it found nothing.
+    /// </summary>
+    private bool _draftStoreResolved;
+    private IChatDraftStore? _draftStore;
+
+    private const int DraftReportDelayMs = 300;
+
+    private bool _hasPendingChanges;
+
+
+    private long _turnStartTime;
+    private bool _pollActive;
+    private CancellationTokenSource? _pollCts;
+    private int _pollGeneration; // instance-owned run guard: set before each poll apply so a late superseded poll is discarded
+
+    private bool _postRevert;
+    private bool _inReview;
+    private PublishState _publishState = PublishState.Idle;
+    private ReviewActionState _commitState = ReviewActionState.Idle;
+    private ReviewActionState _revertState = ReviewActionState.Idle;
+
+    private bool _copyJustDone;
+
+    private CancelState _cancelState = CancelState.Idle;
+
+    private ChatPanelClient _panelClient = new ChatPanelClient();
+
+    // Resolved lazily — the block catalog is an optional service.
+    private IBlockCatalogClient? _blockCatalog;
+    private bool _blockCatalogResolved;
+
+    private IReadOnlyList<ChatMessagePart>? _orphanParts;
+
+    private bool _streamDetached;
+
+    /// <summary>
+    /// The reference keeps this component reachable from JavaScript until it is disposed.
+    /// </summary>
+    private DotNetObjectReference<ChatPanelView>? _dotNetRef;
+    private CancellationTokenSource? _cts;            // per-turn cancellation
+    private CancellationTokenSource? _trailingRenderCts; // debounce timer for trailing render
+    private int _trailingRenderPending; // coalescing flag: 0 = idle, 1 = pending
+    private TaskCompletionSource? _turnDone;          // each turn's own completion signal — WaitForRunningTurnAsync awaits this, never the shared source
+    private bool _turnWasStopped;                     // transient: stream ended because the user clicked Stop
+    private bool _turnFailed;                         // transient: stream ended with an error
+    private bool _isStoppingPrevious; // a prior conversation's turn is still being confirmed stopped — block send so only the stopped-error banner shows
+
+    private IChatTurnControl? _turnControl;
+
+    // The in-flight send, captured so the Stopped banner's Retry button can re-arm the exact
+    // user message + edited history. Cleared when the turn succeeds or a new send starts.
+    private RetryableTurn? _runningSend;
+
+    private bool _mobileOverlay; // mobile overlay state
+
+    private bool _showRestartModal;
+    private int _restartProgress;   // 0-100
+
+    private bool _showBlockCatalog;
+
+    // Voice model popup is open (the speaker button was clicked).
+    private bool _showVoicePicker;
+
+    // Chat history popup is open (the "Chat History…" action button was clicked).
+    private bool _showChatHistory;
+
+    // Issue-#9 escalation — the model the failed attempt actually used (so the EscalatePrompt names
+    // what fails rather than a generic "Sonnet") and the lock-model checkbox state.
+    private string? _escalatedModelName;
+    private bool _lockModel;
+
+    // Issue-#9 watchdog — records the last time any stream Data event arrived so a watchdog timer
+    // can detect provider silence. The threshold is empirical (tune from telemetry).
+    private DateTime _lastStreamActivity;
+    /// <summary>
+    /// System.Threading.Timer callbacks run on a thread-pool thread, outside the renderer's
+    /// context, so any state change or StateHasChanged from the watchdog has to go through
+    /// InvokeAsync.
+    /// </summary>
+    private System.Threading.Timer? _watchdogTimer;
+
+    private string? _lastPersistedConvID;
+
+    /// <summary>
+    /// Placeholder text for a message that carries attached files but no typed text.
+    /// </summary>
+    private const string FilesOnlyMessage = "(no message, see the attached files)";
+
+    private IRunningTurnNotifier? _runningTurnNotifier;
+
+    // How long the conversation switcher waits for the previous turn's cancellation to land before
+    // switching anyway (Client.md §17.4) — the cancel is fire-and-forget and a wedged stream never
+    // acknowledges, so an unconfirmed stop must not block the switch indefinitely; the server still
+    // lists the prior turn as Canceling until it really winds down.
+    private const int StopWaitSeconds = 15;
+
+    /// <summary>
+    /// Element references are filled in only after the component has rendered, so they cannot be
+    /// passed to JavaScript before the first OnAfterRender.
+    /// </summary>
+    private ElementReference _rootRef;
+    private ElementReference _mainRef;
+    private ElementReference _fileInputRef;
+    private IJSObjectReference? _attachModule;
+    private IJSObjectReference? _unwire;
+    private bool _attachWired;
+    private bool _isDragHover;
+
+    private string? _pendingFocusID; // defers a clicked row's highlight to OnRestoreConversation; see HighlightRow
+
+    // Server pagination: the server replays at most this many chars per conversation slice;
+    // the local post-turn reload slices client-side.
+    private const int ServerSliceChars = 16384;
+    /// <summary>
+    /// 1048576 is 1024 × 1024 chars, which is 64 times ServerSliceChars (16384 = 16 × 1024), so one
+    /// local reload slice can span many server-sized slices.
+    /// </summary>
+    private const int LocalSliceChars = 1048576;
+
+    // Inline rename (#5): _namedID is the conversation whose text the picker currently shows — the
+    // click name at pick time, or Create's id once created; it gates the create/rename branching and
+    // survives a rename. _currentName is the NAME OF THE LOADED conversation (the rename baseline) —
+    // deliberately not _namedID: _namedID is seeded as the id and only becomes the name the next time
+    // the row list repopulates, so seeding the baseline from it handed a fresh-session first title
+    // the conversation id instead (TELTATRO.Agents.Client#12).
+    // _renamingID marks the row whose .conv-title label is being edited inline — the picker can be
+    // open without any row being edited. Blur AND Enter both reach DoRenameCurrentAsync; the
+    // _isRenamingRow flag makes exactly one of them actually fire, so Enter+blur never double-commits.
+    // _renameProblem is a problem with the selected name, never a .status box.
+    private string? _namedID;
+    private string? _currentName;
+    private string? _renamingID;
+    private bool _isRenamingRow;
+    private string? _renameProblem;
+}

@@ -1,0 +1,60 @@
+namespace TELTATRO.Agents.Client.Widget.Models;
+
+/// <summary>
+/// A single content block from the skill catalog: the unit the
+/// launcher-header's "+" dropdown surfaces beneath a page/application
+/// group (and beneath each deeper group level), and the unit clicking
+/// one stages into the chat input as an @-mention the model later
+/// resolves with a read_block tool call.
+/// </summary>
+public class BlockInfo
+{
+	/// <summary>
+	/// Display name shown in the dropdown and on the chat-input chip.
+	/// </summary>
+	public string Name {get; set;} = "";
+
+	/// <summary>
+	/// Stable identifier of the block, written into the staged @-mention
+	/// itself — what the model later passes back to read_block.
+	/// </summary>
+	public string FriendlyID {get; set;} = "";
+
+	/// <summary>
+	/// The block's description - shown to the user as both a tooltip on
+	/// the dropdown item and the expandable summary paragraph under it.
+	/// </summary>
+	public string Description {get; set;} = "";
+
+	/// <summary>
+	/// Skill-progress key for this block's corpus slice — identifies the
+	/// skill a slice belongs to; not block-specific. See
+	/// <see cref="IBlockCatalogClient"/> for its default derivation.
+	/// </summary>
+	public string SkillFile {get; set;} = "";
+
+	/// <summary>
+	/// The block's price text, verbatim; left empty when the skill never
+	/// declares a per-block price.
+	/// </summary>
+	public string Price {get; set;} = "";
+
+	/// <summary>
+	/// The portion of <see cref="Price"/> before the first "/", trimmed -
+	/// or the whole of <see cref="Price"/>, trimmed, when it contains no "/".
+	/// </summary>
+	public string PriceAmount =>
+			Price.Contains('/')
+		?   Price.Substring(0, Price.IndexOf('/')).Trim()
+		:   Price.Trim();
+
+	/// <summary>
+	/// The per-month / per-year qualifier on <see cref="Price"/> - every
+	/// character from the first "/" onward - or empty when there is no
+	/// "/" (a one-time, non-recurring price).
+	/// </summary>
+	public string PricePer =>
+			Price.Contains('/')
+		?   Price.Substring(Price.IndexOf('/'), Price.Length - Price.IndexOf('/')).Trim()
+		:   "";
+}

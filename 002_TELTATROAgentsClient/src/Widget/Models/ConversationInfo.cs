@@ -1,0 +1,12 @@
+namespace TELTATRO.Agents.Client.Widget.Models;
+
+/// <summary>
+/// Listing entry for a stored conversation; Title starts as "New Chat" until set.
+/// </summary>
+public class ConversationInfo
+{
+    public string ID { get; set; } = "";
+    public string Title { get; set; } = "New Chat";
+    public DateTime CreatedAt { get; set; }
+    public DateTime UpdatedAt { get; set; }
+}

@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using TELTATRO.Agents.Client.Widget.Models;
+
+namespace TELTATRO.Agents.Client.Widget.Services
+{
+    /// <summary>
+    /// The narrow client-side capability the agent-blocks browser tab needs, split out of
+    /// <see cref="IChatAPIClient"/> (ISP) so embedders that don't host the tab aren't
+    /// forced to implement it. <see cref="AgentChatWidget"/>'s tab discovery checks whether
+    /// its resolved chat-API client implements this. Embedders that don't want the tab
+    /// implement only IChatAPIClient.
+    /// </summary>
+    public interface IBlockCatalogClient
+    {
+        /// <summary>Listable blocks, each projected through BlockInfo.</summary>
+        Task<List<BlockInfo>> GetBlocks(CancellationToken ct = default);
+
+        /// <summary>One skill's full instruction body — the Skills tab's View source; null when unavailable.</summary>
+        Task<string?> GetSkillBody(string skillCode, CancellationToken ct = default);
+    }
+}
