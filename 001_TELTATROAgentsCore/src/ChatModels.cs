@@ -29,14 +29,17 @@ public enum ChatChunkType
 /// </summary>
 public class ChatChunk
 {
+    /// <summary>
+    /// Init-only, so a chunk cannot change once built.
+    /// </summary>
     public ChatChunkType Type { get; init; }
-    public string? TextDelta { get; init; }
+    public string? TextDelta { get; init; }               // incremental text
     public string? ToolUseID { get; init; }
     public string? ToolName { get; init; }
-    public string? InputJson { get; init; }
-    public string? ThinkingText { get; init; }
-    public string? ThinkingSignature { get; init; }
-    public string? StopReason { get; init; }
+    public string? InputJson { get; init; }               // for tool_use input deltas
+    public string? ThinkingText { get; init; }            // thinking block content
+    public string? ThinkingSignature { get; init; }       // thinking block signature
+    public string? StopReason { get; init; }              // on Done
     public string? Model { get; init; }
     /// <summary>
     /// Token counts only carry values on the chunks that report usage; elsewhere they are zero.

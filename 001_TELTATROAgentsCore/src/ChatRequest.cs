@@ -9,6 +9,9 @@ namespace TELTATRO.Agents.Core;
 /// </summary>
 public class ChatContent
 {
+    /// <summary>
+    /// Content-block kind, e.g. "text" | "tool_use" | "tool_result" | "image" | "thinking".
+    /// </summary>
     public string Type { get; set; } = "text";
     public string? Text { get; set; }
     public string? MediaType { get; set; }
@@ -36,6 +39,10 @@ public class ChatMessage
     public static ChatMessage UserText(string text) =>
         new ChatMessage { Role = "user", Content = { new ChatContent { Type = "text", Text = text } } };
 
+    /// <summary>
+    /// A user turn carrying file attachments ahead of its text (media blocks,
+    /// then the prompt).
+    /// </summary>
     // The exact block shape Claude's Messages API expects: one or more
     // image/document blocks ahead of the text.
     public static ChatMessage UserWithAttachments(string text, IEnumerable<ChatContent> attachmentBlocks)
@@ -66,7 +73,14 @@ public class ChatRequest
     /// This caps the length of the reply, not the length of the prompt.
     /// </summary>
     public int MaxTokens { get; set; } = 1024;
+    /// <summary>
+    /// Nucleus-sampling top-p. Providers that don't support top_p ignore this
+    /// field. Default 1.0 = no top-p sampling.
+    /// </summary>
     public double TopP { get; set; } = 1.0;          // 0 = omit from request
+    /// <summary>
+    /// Effort tier ("" = model default). Providers without an effort concept ignore it.
+    /// </summary>
     public string Effort { get; set; } = "";         // "low" | "medium" | "high" | ""
 }
 public class ChatResponse
@@ -81,8 +95,8 @@ public class ChatResponse
     public string Model { get; set; } = "";
 
     /// <summary>
-    /// Joins every text block with no separator. Thinking and tool blocks are dropped, and a null
-    /// Text counts as empty.
+    /// Joins every text block with no separator. Thinking, tool and media blocks are dropped, and a
+    /// null Text counts as empty.
     /// </summary>
     public string TextOnly =>
         string.Join("", Content.Where(c => c.Type == "text").Select(c => c.Text ?? ""));

@@ -26,7 +26,8 @@ public class Conversation
     /// running application an agent plugin happens to register.</summary>
     public string Source { get; set; } = UserSource;
 
-    /// <summary>The entry surface for a chat started by an actual person.</summary>
+    /// <summary>The entry surface for a chat started by an actual person.
+    /// Default for Source; any other Source value is an agent code.</summary>
     public const string UserSource = "user";
     /// <summary>The agent behind the chat that spun this one off - ask-agent
     /// (Boardroom-native) or another app's plugin (Office's draft lookup).

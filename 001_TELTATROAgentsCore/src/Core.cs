@@ -9,42 +9,6 @@ using System.Text.RegularExpressions;
 
 namespace TELTATRO.Agents.Core;
 
-#region Job Results & Logging
-
-public class JobResult
-{
-	/// <summary>
-	/// Defaults to true, so a bare new JobResult() reads as success; failures go through Fail.
-	/// </summary>
-	public bool Success { get; set; } = true;
-	public string? Message { get; set; }
-	public string? OutputJson { get; set; }
-
-	public static JobResult Ok(string? message = null, string? outputJson = null)
-		=> new() { Success = true, Message = message, OutputJson = outputJson };
-
-	/// <summary>
-	/// A failure never carries OutputJson.
-	/// </summary>
-	public static JobResult Fail(string message)
-		=> new() { Success = false, Message = message };
-}
-
-public class JobRunRecord
-{
-	public Guid ID { get; set; }
-	public string JobName { get; set; } = "";
-	public string Status { get; set; } = "running";
-	public DateTime StartedAt { get; set; }
-	public DateTime? CompletedAt { get; set; }
-	public string? Message { get; set; }
-	public string? OutputJson { get; set; }
-	public int DurationMs { get; set; }
-	public string TriggeredBy { get; set; } = "schedule";
-}
-
-#endregion
-
 #region Chat (provider-agnostic)
 
 /// <summary>
@@ -64,79 +28,6 @@ public sealed record AttachmentVerdict(
 	public bool IsAccepted => Refusal == AttachmentRefusalKind.None;
 }
 
-public class ChatRequest
-{
-	public string Model { get; set; } = "";
-	public string System { get; set; } = "";
-	public List<ChatMessage> Messages { get; set; } = new();
-	public List<ToolDefinition>? Tools { get; set; }
-	public double Temperature { get; set; } = 0.7;
-	public int MaxTokens { get; set; } = 1024;
-	/// <summary>
-	/// Nucleus-sampling top-p. Providers that don't support top_p ignore this
-	/// field. Default 1.0 = no top-p sampling.
-	/// </summary>
-	public double TopP { get; set; } = 1.0;
-	/// <summary>
-	/// Effort tier ("" = model default). Providers without an effort concept ignore it.
-	/// </summary>
-	public string Effort { get; set; } = "";
-}
-
-public class ChatMessage
-{
-	public string Role { get; set; } = "user"; // "user" | "assistant"
-	public List<ChatContent> Content { get; set; } = new();
-	public static ChatMessage UserText(string text) 
-		=> new() { Role = "user", Content = { new ChatContent { Type = "text", Text = text } } };
-
-	/// <summary>
-	/// A user turn carrying file attachments ahead of its text (media blocks,
-	/// then the prompt).
-	/// </summary>
-	public static ChatMessage UserWithAttachments(string text, IEnumerable<ChatContent> attachmentBlocks)
-	{
-		// Attachment blocks go in before the prompt text, in the order the sequence yields them.
-		var msg = new ChatMessage { Role = "user" };
-		msg.Content.AddRange(attachmentBlocks);
-		msg.Content.Add(new ChatContent { Type = "text", Text = text });
-		return msg;
-	}
-	public static ChatMessage AssistantText(string text) 
-		=> new() { Role = "assistant", Content = { new ChatContent { Type = "text", Text = text } } };
-}
-
-public class ChatContent
-{
-	/// <summary>
-	/// Content-block kind, e.g. "text" | "tool_use" | "tool_result" | "image" | "thinking".
-	/// </summary>
-	public string Type { get; set; } = "text";
-	public string? Text { get; set; }
-	public string? MediaType { get; set; }
-	public string? Data { get; set; }
-	public string? ThinkingSignature { get; set; }
-	public string? ToolUseID { get; set; }
-	public string? ToolName { get; set; }
-	public JsonElement? ToolInput { get; set; }
-	public string? ToolResultJson { get; set; }
-	public bool ToolResultIsError { get; set; }
-}
-
-public class ChatResponse
-{
-	public List<ChatContent> Content { get; set; } = new();
-	public string StopReason { get; set; } = "end_turn";
-	public string Model { get; set; } = "";
-	public int TokensIn { get; set; }
-	public int TokensOut { get; set; }
-	/// <summary>
-	/// Joins text blocks with no separator; thinking, tool and media blocks are skipped, and a null
-	/// Text counts as empty.
-	/// </summary>
-	public string TextOnly => string.Join("", Content.Where(c => c.Type == "text").Select(c => c.Text ?? ""));
-}
-
 /// <summary>
 /// A user-supplied file attached to a chat turn (base64 data, no "data:" URL prefix).
 /// </summary>
@@ -145,24 +36,6 @@ public class ChatAttachment
 	public string FileName { get; set; } = "";
 	public string MediaType { get; set; } = "";
 	public string Base64 { get; set; } = "";
-}
-
-public class ChatChunk
-{
-	/// <summary>
-	/// Init-only, so a chunk cannot change once built.
-	/// </summary>
-	public ChatChunkType Type { get; init; }              // TextDelta | ToolUse | ThinkingDelta | Done | Error
-	public string? TextDelta { get; init; }               // incremental text
-	public string? ToolUseID { get; init; }
-	public string? ToolName { get; init; }
-	public string? InputJson { get; init; }               // for tool_use input deltas
-	public string? ThinkingText { get; init; }            // thinking block content
-	public string? ThinkingSignature { get; init; }       // thinking block signature
-	public string? StopReason { get; init; }              // on Done
-	public string? Model { get; init; }
-	public int TokensIn { get; init; }
-	public int TokensOut { get; init; }
 }
 
 #endregion
@@ -199,46 +72,6 @@ public class ContentVoice
 #endregion
 
 #region Conversations
-
-public class Conversation
-{
-	/// <summary>
-	/// Default for Source; any other Source value is an agent code.
-	/// </summary>
-	public const string UserSource = "user";
-
-	public Guid ID { get; set; }
-	public string AgentCode { get; set; } = "";
-	/// <summary>
-	/// Who/what created this conversation — "user" for a person (the default),
-	/// or an agent code for one started agent-to-agent.
-	/// </summary>
-	public string Source { get; set; } = Conversation.UserSource;
-	/// <summary>
-	/// Agent code of the agent that started this conversation agent-to-agent,
-	/// or null for a user-started chat.
-	/// </summary>
-	public string? StartedByAgent { get; set; }
-	/// <summary>
-	/// The conversation this one continues (null for a root conversation).
-	/// </summary>
-	[JsonPropertyName("parentConversationId")]
-	public Guid? ParentConversationID { get; set; }
-	/// <summary>
-	/// The attributed human's identity value (e.g. a phone number), when known.
-	/// </summary>
-	public string? UserIdentity { get; set; }
-	public string Title { get; set; } = "New chat";
-	/// <summary>
-	/// The human's own name for this conversation, used as its retrieval key.
-	/// </summary>
-	[JsonPropertyName("referenceId")]
-	public string? ReferenceID { get; set; }
-	public string? ScopeKind { get; set; }
-	public DateTime CreatedAt { get; set; }
-	public DateTime UpdatedAt { get; set; }
-	public DateTime? ArchivedAt { get; set; }
-}
 
 /// <summary>
 /// A file staged for the next send.

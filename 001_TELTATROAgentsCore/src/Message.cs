@@ -11,6 +11,9 @@ namespace TELTATRO.Agents.Core;
 /// </summary>
 public class JobResult
 {
+    /// <summary>
+    /// Defaults to true, so a bare new JobResult() reads as success; failures go through Fail.
+    /// </summary>
     public bool Success { get; set; } = true;
     public string? Message { get; set; }
     public string? OutputJson { get; set; }          // optional structured JSON string for downstream consumers
@@ -21,7 +24,8 @@ public class JobResult
     public static JobResult Ok(string? message = null, string? outputJson = null) =>
         new JobResult { Success = true, Message = message, OutputJson = outputJson };
     /// <summary>
-    /// Always needs a message, so every failure carries an explanation.
+    /// Always needs a message, so every failure carries an explanation. A failure never carries
+    /// OutputJson.
     /// </summary>
     public static JobResult Fail(string message) =>
         new JobResult { Success = false, Message = message };
