@@ -78,8 +78,8 @@ public sealed class ChatPanelClient
             return FromAgentChatClient(registeredAgentChatClient, explicitChatAPIClient, explicitAgentChatClient);
 
         throw new InvalidOperationException(
-            $"{nameof(ChatPanel)} has no chat client. Pass the {nameof(ChatPanel.ChatClient)} or " +
-            $"{nameof(ChatPanel.AgentChatClient)} parameter, or register one: AddB3AgentsChat (TELTATRO.Agents.API over " +
+            $"{nameof(ChatPanelView)} has no chat client. Pass the {nameof(ChatPanelView.ChatClient)} or " +
+            $"{nameof(ChatPanelView.AgentChatClient)} parameter, or register one: AddB3AgentsChat (TELTATRO.Agents.API over " +
             "HTTP) or AddB3AgentChatClient (a host-supplied IAgentChatClient).");
     }
 

@@ -3,10 +3,11 @@ namespace TELTATRO.Agents.Client.Widget
     /// <summary>
     /// How a <see cref="AgentChatWidget"/> lays itself out.
     ///  - Panel    : a floating bubble that toggles a chat panel (fixed size relative to the
-    ///               embedding host page) — the original widget layout.
+    ///               embedding host page) — the original widget layout; the constrained,
+    ///               collapsible side panel and the default rendering.
     ///  - FullPage : fills its container entirely (e.g. a full-page workbench layout) — no
     ///               separate floating bubble, so the container choice alone decides the
-    ///               widget size.
+    ///               widget size; a standalone full-page view.
     ///
     /// The selection lives in host-agnostic [Parameter] state (not a [CascadingParameter]);
     /// it is a widget-view concern. The default is Panel so existing embeddings are

@@ -14,7 +14,7 @@ namespace TELTATRO.Agents.Client.Widget
     {
         #region fields
 
-        [Parameter] public ChatPanelMode Mode { get; set; } = ChatPanelMode.Widget;
+        [Parameter] public ChatPanelMode Mode { get; set; } = ChatPanelMode.Panel;
         [Parameter] public EventCallback<string> OnCARReportData { get; set; }
         [Parameter] public List<string> FixedSkills { get; set; }
         /// <summary>
@@ -32,16 +32,16 @@ namespace TELTATRO.Agents.Client.Widget
         [Parameter] public bool EnablePublishActions { get; set; }
         [Parameter] public string? CurrentRoute { get; set; }
         [Parameter] public string? RouteLabel { get; set; }
-        [Parameter] public IList<ChatPanel.WelcomeAction>? WelcomeActions { get; set; }
+        [Parameter] public IList<WelcomeAction>? WelcomeActions { get; set; }
         [Parameter] public string? EnabledVoices { get; set; }
         /// <summary>
         /// Layout for the conversation list: bubble rows (default) or a flat transcript.
         /// </summary>
-        [Parameter] public ChatMessageLayout MessageLayout { get; set; } = ChatMessageLayout.Bubbles;
+        [Parameter] public ChatMessageLayout MessageLayout { get; set; } = ChatMessageLayout.Bubble;
         /// <summary>
-        /// Icon style for the composer controls: Lucide icons (default) or inline icons.
+        /// Icon style for the composer controls: font icons (default) or inline icons.
         /// </summary>
-        [Parameter] public ChatIconSet IconSet { get; set; } = ChatIconSet.Lucide;
+        [Parameter] public ChatIconSet IconSet { get; set; } = ChatIconSet.Font;
         /// <summary>
         /// Optional chips above the composer that prefill it with an example request.
         /// Null = no row.
@@ -133,7 +133,7 @@ namespace TELTATRO.Agents.Client.Widget
                 ? ""
                 : "b3chat:site:" + HostApp + ":conv";
 
-        private IList<ChatPanel.WelcomeAction> _effectiveWelcome => WelcomeActions ?? _defaultBusinessWelcome;
+        private IList<WelcomeAction> _effectiveWelcome => WelcomeActions ?? _defaultBusinessWelcome;
 
         // The chat and site-assistant services of the resolved panel client
         private IAgentChatClient ActiveChat => CurrentPanelClient().Chat;
@@ -491,7 +491,7 @@ namespace TELTATRO.Agents.Client.Widget
             var result = await assistant.PublishSite(HostApp, ActiveChat.CurrentConversationID);
             // On success the server message is replaced by a fixed text.
             _publishMessage = result.Success ? "Restart triggered." : result.Message;
-            _publishState = result.Success ? PublishState.Success : PublishState.Error;
+            _publishState = result.Success ? PublishState.Deployed : PublishState.Error;
             StateHasChanged();
         }
 
@@ -600,7 +600,7 @@ namespace TELTATRO.Agents.Client.Widget
             StateHasChanged();
             var result = await assistant.CommitChanges(HostApp, ActiveChat.CurrentConversationID);
             _commitMessage = result.Message;
-            _commitState = result.Success ? ReviewActionState.Success : ReviewActionState.Error;
+            _commitState = result.Success ? ReviewActionState.Done : ReviewActionState.Error;
             if (result.Success)
             {
                 _hasPendingChanges = false;
@@ -623,7 +623,7 @@ namespace TELTATRO.Agents.Client.Widget
             StateHasChanged();
             var result = await assistant.CancelChanges(HostApp, ActiveChat.CurrentConversationID);
             _revertMessage = result.Message;
-            _revertState = result.Success ? ReviewActionState.Success : ReviewActionState.Error;
+            _revertState = result.Success ? ReviewActionState.Done : ReviewActionState.Error;
             if (result.Success)
             {
                 _hasPendingChanges = false;

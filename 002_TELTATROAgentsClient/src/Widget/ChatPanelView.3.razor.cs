@@ -404,39 +404,14 @@ namespace TELTATRO.Agents.Client.Widget
         }
 
         // Read a turn's events until the reader completes: mid-stream renders
-        // throttled to STREAM_RENDER_INTERVAL_MS with a trailing render.
+        // throttled by DrainAndRenderAsync with a trailing render.
         private async Task ReadTurn(ChannelReader<ChatStreamEvent> reader, int messageCountBefore)
         {
             try
             {
-                var lastRender = DateTime.UtcNow;
-                var trailingRender = new CancellationTokenSource();
-                _trailingRenderCts = trailingRender;
                 // The loop runs off the dispatcher, so HandleStreamEvent runs on a pool thread.
                 // That is why its UI work goes through InvokeAsync.
-                await Task.Run(async () =>
-                {
-                    await foreach (var evt in reader.ReadAllAsync(_cts!.Token))
-                    {
-                        HandleStreamEvent(evt);
-
-                        var now = DateTime.UtcNow;
-                        if ((now - lastRender).TotalMilliseconds >= STREAM_RENDER_INTERVAL_MS)
-                        {
-                            lastRender = now;
-                            // An immediate render makes any pending trailing render redundant.
-                            CancelTrailingRender();
-                            // Fire-and-forget: RenderStreaming does its own dispatcher
-                            // marshaling, and an inline await here stalls the reader.
-                            _ = RenderStreaming();
-                        }
-                        else
-                        {
-                            // Trailing render so the last events still show.
-                            ScheduleTrailingRender(STREAM_RENDER_INTERVAL_MS, trailingRender.Token);
-                        }
-                    }
-                }, _cts.Token);
+                await Task.Run(() => DrainAndRenderAsync(reader), _cts!.Token);
             }
             catch (OperationCanceledException) { }
             catch (Exception ex)
@@ -500,32 +475,6 @@ namespace TELTATRO.Agents.Client.Widget
             }
         }
 
-        private void ScheduleTrailingRender(int delayMs, CancellationToken token)
-        {
-            // Atomically check-and-set, so two threads cannot both spawn
-            // trailing renders.
-            if (Interlocked.Exchange(ref _trailingRenderPending, 1) == 1) return;
-
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    await Task.Delay(delayMs, token);
-                    token.ThrowIfCancellationRequested();
-                    _ = RenderStreaming();
-                    // The flag is cleared only on the success path. After a cancellation, the code
-                    // that cancelled owns the reset.
-                    Interlocked.Exchange(ref _trailingRenderPending, 0);
-                }
-                catch (OperationCanceledException)
-                {
-                    // Sibling cancelled — the controlling flow owns the flag.
-                    // Resetting here races with a newly-scheduled sibling and
-                    // leaks its render.
-                }
-            });
-        }
-
         private void CancelTrailingRender()
         {
             // Cancel AND clear so a concurrently-running ScheduleTrailingRender
@@ -553,7 +502,7 @@ namespace TELTATRO.Agents.Client.Widget
             _runningSend = null;
             // Text parts are left out. When no replayable send exists, retryable blocks are
             // rebuilt from kind and text, keeping IsLive and IsRecovered.
-            var blocks = PartsToShow(includeBlankText: true)
+            var blocks = PartsToShow(isReplyEnded: true)
                 .Where(part => part.Kind != ChatMessagePartKind.Text)
                 .Select(part => part.IsRetryable && retryTurn == null
                     ? new ChatMessagePart(part.Kind, part.Text)
@@ -621,9 +570,9 @@ namespace TELTATRO.Agents.Client.Widget
             {
                 await OnStreamingChanged.InvokeAsync(false);
                 await OnTurnFinished.InvokeAsync(
-                    state == ChatTurnState.Finished ? ChatTurnOutcome.Finished
+                    state == ChatTurnState.Finished ? ChatTurnOutcome.Succeeded
                     : state == ChatTurnState.Failed ? ChatTurnOutcome.Failed
-                    : ChatTurnOutcome.Stopped);
+                    : ChatTurnOutcome.Cancelled);
             }
 
             StateHasChanged();

@@ -3,7 +3,6 @@ using TELTATRO.Agents.Client.Widget.Attachments;
 using TELTATRO.Agents.Client.Widget.Models;
 using TELTATRO.Agents.Client.Widget.Services;
 using TELTATRO.Agents.Core;
-using TELTATRO.Common;
 using TELTATRO.Common.Logging;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -30,7 +29,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
         }
 
         // Not awaited: the returned task completes while the reply is still streaming.
-        StreamResponse(text, attachedFiles: attachedFiles);
+        StreamResponse(text, extraSystemContext: null, attachedFiles: attachedFiles);
 
         return Task.CompletedTask;
     }
@@ -453,7 +452,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
             // would otherwise write itself into the new log.
             DetachStream();
 
-            ActiveChat.SetConversation(id, new List<ChatMessage>()); _toolLog.Clear();
+            ActiveChat.SetConversation(id, new List<Models.ChatMessage>()); _toolLog.Clear();
 
             var conversations = await ActiveChat.ListConversations();
             _conversations = conversations;
@@ -465,7 +464,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
         }
         catch (Exception e)
         {
-            AddToolLog($"Error: {e.Message}", kind: "error", icon: "✗");
+            AddToolLog($"Error: {e.Message}", type: "error", icon: "✗");
         }
     }
 
@@ -500,7 +499,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
         }
         catch (Exception e)
         {
-            AddToolLog($"Error: {e.Message}", kind: "error", icon: "✗");
+            AddToolLog($"Error: {e.Message}", type: "error", icon: "✗");
         }
     }
 
@@ -525,7 +524,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
         }
         catch (Exception e)
         {
-            AddToolLog($"Error: {e.Message}", kind: "error", icon: "✗");
+            AddToolLog($"Error: {e.Message}", type: "error", icon: "✗");
         }
     }
 

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
+using ChatMessage = TELTATRO.Agents.Client.Widget.Models.ChatMessage;
 
 namespace TELTATRO.Agents.Client.Widget;
 
@@ -74,29 +75,38 @@ public partial class ChatPanelView : ComponentBase, IDisposable
 	///   * wallpaper    — banner art / "change homepage banner"
 	///   * chat_bubble  — free-form / "something else"
 	/// </summary>
-	private static readonly List<ChatPanel.WelcomeAction> _defaultBusinessWelcome = new()
+	/// <summary>One welcome-screen button: its icon and label, and the starter prompt it sends.</summary>
+	public sealed class WelcomeAction
 	{
-		new ChatPanel.WelcomeAction { ID = "edit-text",
+		public string ID { get; set; } = "";
+		public string Label { get; set; } = "";
+		public string Icon { get; set; } = "";
+		public string StarterPrompt { get; set; } = "";
+	}
+
+	private static readonly List<WelcomeAction> _defaultBusinessWelcome = new()
+	{
+		new WelcomeAction { ID = "edit-text",
 			Label = "Update text on a page",
 			Icon = "edit",
 			StarterPrompt = "I want to change some text on a page." },
-		new ChatPanel.WelcomeAction { ID = "swap-image",
+		new WelcomeAction { ID = "swap-image",
 			Label = "Swap or add a photo",
 			Icon = "image",
 			StarterPrompt = "I want to swap a photo on my site." },
-		new ChatPanel.WelcomeAction { ID = "change-contact-info",
+		new WelcomeAction { ID = "change-contact-info",
 			Label = "Change my contact info",
 			Icon = "call",
 			StarterPrompt = "I want to update my phone number or email address." },
-		new ChatPanel.WelcomeAction { ID = "tweak-styles",
+		new WelcomeAction { ID = "tweak-styles",
 			Label = "Tweak colors or fonts",
 			Icon = "palette",
 			StarterPrompt = "I want to adjust the colors or fonts on my site." },
-		new ChatPanel.WelcomeAction { ID = "home-hero",
+		new WelcomeAction { ID = "home-hero",
 			Label = "Change homepage banner",
 			Icon = "wallpaper",
 			StarterPrompt = "I want to change the big banner at the top of my homepage." },
-		new ChatPanel.WelcomeAction { ID = "something-else",
+		new WelcomeAction { ID = "something-else",
 			Label = "Something else…",
 			Icon = "chat_bubble",
 			StarterPrompt = "" },

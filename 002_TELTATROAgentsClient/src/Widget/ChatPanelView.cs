@@ -3,8 +3,6 @@ using System.Linq;
 using TELTATRO.Agents.Client.Widget.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using TELTATRO.Common;
-using TELTATRO.Agents.Core.Toolbox;
 using Microsoft.JSInterop;
 using ConversationInfo = TELTATRO.Agents.Client.Widget.Models.ConversationInfo;
 using ModelInfo = TELTATRO.Agents.Client.Widget.Models.ModelInfo;

@@ -44,7 +44,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
 
     private CancelState _cancelState = CancelState.Idle;
 
-    private ChatPanelClient _panelClient = new ChatPanelClient();
+    private ChatPanelClient? _panelClient;
 
     // Resolved lazily — the block catalog is an optional service.
     private IBlockCatalogClient? _blockCatalog;

@@ -5,7 +5,8 @@ namespace TELTATRO.Agents.Client.Widget.Models;
 /// launcher-header's "+" dropdown surfaces beneath a page/application
 /// group (and beneath each deeper group level), and the unit clicking
 /// one stages into the chat input as an @-mention the model later
-/// resolves with a read_block tool call.
+/// resolves with a read_block tool call. Mirrors a single entry from the
+/// Agents backend's GET /api/prompt-blocks endpoint.
 /// </summary>
 public class BlockInfo
 {
@@ -34,8 +35,8 @@ public class BlockInfo
 	public string SkillFile {get; set;} = "";
 
 	/// <summary>
-	/// The block's price text, verbatim; left empty when the skill never
-	/// declares a per-block price.
+	/// The block's price text, verbatim, e.g. "$0.02 / use" or "Included";
+	/// left empty when the skill never declares a per-block price.
 	/// </summary>
 	public string Price {get; set;} = "";
 

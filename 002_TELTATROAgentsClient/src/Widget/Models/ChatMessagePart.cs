@@ -1,15 +1,6 @@
 namespace TELTATRO.Agents.Client.Widget.Models;
 
 /// <summary>
-/// What kind of content a <see cref="ChatMessagePart"/> carries.
-/// </summary>
-public enum ChatMessagePartKind
-{
-	Markdown,
-	Status,
-}
-
-/// <summary>
 /// One inline piece of an assistant message, rendered in order: a prose
 /// markdown segment or a status bullet. A message is an ordered list of
 /// these.

@@ -3,84 +3,10 @@ using System;
 namespace TELTATRO.Agents.Client.Widget.Models;
 
 /// <summary>
-/// Discriminator for <see cref="ChatStreamEvent"/>'s kind of event — stream
-/// lifecycle markers, model response text, and tool call progress,
-/// never persisted conversation history
-/// (<see cref="ChatMessage"/> is the persisted-conversation counterpart).
-/// </summary>
-public enum ChatStreamEventType
-{
-	/// <summary>Stream opened — carries <see cref="ChatStreamEvent.Action"/> and <see cref="ChatStreamEvent.Container"/>.</summary>
-	Start,
-
-	/// <summary>Server-side liveness keepalive; carries nothing.</summary>
-	Heartbeat,
-
-	/// <summary>Model response text — carries <see cref="ChatStreamEvent.Content"/>.</summary>
-	Content,
-
-	/// <summary>Start of an advisory answer slice — carries <see cref="ChatStreamEvent.Content"/>; not shown in the chat bubble.</summary>
-	ReasonOut,
-
-	/// <summary>A fragment of an advisory answer slice; not shown in the chat bubble.</summary>
-	ReasonStep,
-
-	/// <summary>End of an advisory answer slice — carries <see cref="ChatStreamEvent.Content"/>; not shown in the chat bubble.</summary>
-	ReasonIn,
-
-	/// <summary>A tool call is starting — carries <see cref="ChatStreamEvent.ToolName"/>.</summary>
-	ToolStart,
-
-	/// <summary>A fragment of a tool call's arguments — carries <see cref="ChatStreamEvent.Content"/>.</summary>
-	ToolArgs,
-
-	/// <summary>A tool call has ended — carries <see cref="ChatStreamEvent.ToolName"/> and
-	/// <see cref="ChatStreamEvent.Success"/>.</summary>
-	ToolEnd,
-
-	/// <summary>A fragment of a tool call's result.</summary>
-	ToolResult,
-
-	/// <summary>A tool call's result is complete — carries
-	/// <see cref="ChatStreamEvent.Success"/>.</summary>
-	ToolOut,
-
-	/// <summary>Stream complete — carries optional <see cref="ChatStreamEvent.Iterations"/> total.</summary>
-	Done,
-
-	/// <summary>Stream failed — carries <see cref="ChatStreamEvent.ErrorMessage"/>, possibly empty.</summary>
-	Error,
-
-	/// <summary>
-	/// Another model-request iteration is about to run — carries
-	/// <see cref="ChatStreamEvent.Iterations"/>, <see cref="ChatStreamEvent.From"/>,
-	/// and <see cref="ChatStreamEvent.To"/>.
-	/// </summary>
-	Continue,
-
-	/// <summary>
-	/// A pending advisory handoff is under way — carries
-	/// <see cref="ChatStreamEvent.Reason"/>.
-	/// </summary>
-	Handoff,
-
-	/// <summary>
-	/// The stream is waiting for an advisory consideration — carries
-	/// <see cref="ChatStreamEvent.Reason"/>.
-	/// </summary>
-	AwaitingAdvisoryConsideration,
-
-	/// <summary>
-	/// The stream is complete and nothing further is left to wait for.
-	/// </summary>
-	DoneSettle,
-}
-
-/// <summary>
 /// One event from the agents chat stream — stateless: the client
 /// reconstructs the displayable message itself by accumulating these in
 /// arrival order. Mutable for JSON deserialization; the client treats each
-/// instance as immutable once received.
+/// instance as immutable once received. Which fields are set depends on Type.
 /// </summary>
 public class ChatStreamEvent
 {

@@ -1,6 +1,7 @@
 namespace TELTATRO.Agents.Client.Widget.Models
 {
-    /// <summary>The kind of an event read from a streamed chat turn.</summary>
+    /// <summary>The kind of an event read from a streamed chat turn, including tool calls, errors
+    /// and completion.</summary>
     public enum ChatStreamEventType
     {
         /// <summary>

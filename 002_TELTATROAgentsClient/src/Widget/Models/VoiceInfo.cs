@@ -7,7 +7,8 @@ public class VoiceInfo
     public string Tagline { get; set; } = "";
     public string Kind { get; set; } = "";
     /// <summary>
-    /// Fallback accent when the backend gives no color.
+    /// Fallback accent when the backend gives no color, so a voice that sets none still gets an
+    /// accent.
     /// </summary>
     public string AccentColor { get; set; } = "#0ea5e9";
     public string? Family { get; set; }

@@ -9,6 +9,7 @@ using System.Text.Json.Serialization;
 using TELTATRO.Agents.Client.Widget.Models;
 using TELTATRO.Agents.Core;
 using TELTATRO.Common.Logging;
+using ChatMessage = TELTATRO.Agents.Client.Widget.Models.ChatMessage;
 
 namespace TELTATRO.Agents.Client.Widget.Services;
 

@@ -11,6 +11,10 @@ using TELTATRO.Common.Logging;
 namespace TELTATRO.Agents.Client.Widget.Services;
 
 /// <summary>
+/// Fetches the Prompt Block catalog from the Agents backend
+/// (GET /api/prompt-blocks). Reuses the same registered HttpClient
+/// <see cref="ServiceCollectionExtensions.HttpClientName"/> that chat traffic uses,
+/// which is already configured with the base address and API key header.
 /// Every failure is logged and swallowed, so callers never see an exception from this class,
 /// including when their token cancels the request.
 /// </summary>
@@ -59,7 +63,7 @@ public class BlockCatalogHttpClient : IBlockCatalogClient
     // issue #409 (2026-07-10): "See more..." expander on the Prompt Blocks
     // accordion fetches full markdown body on demand. Any failure (network, 4xx,
     // empty skillCode) returns null so the caller can leave Content unset.
-    public async Task<string> GetSkillBody(string skillCode, CancellationToken ct = default)
+    public async Task<string?> GetSkillBody(string skillCode, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(skillCode))
             return null;

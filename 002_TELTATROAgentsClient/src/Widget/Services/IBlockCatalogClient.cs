@@ -14,10 +14,12 @@ namespace TELTATRO.Agents.Client.Widget.Services
     /// </summary>
     public interface IBlockCatalogClient
     {
-        /// <summary>Listable blocks, each projected through BlockInfo.</summary>
+        /// <summary>Listable blocks, each projected through BlockInfo (labels + descriptions only;
+        /// bodies load separately). Never throws — returns an empty list on any failure.</summary>
         Task<List<BlockInfo>> GetBlocks(CancellationToken ct = default);
 
-        /// <summary>One skill's full instruction body — the Skills tab's View source; null when unavailable.</summary>
+        /// <summary>One skill's full instruction body (GET /api/skills/{code}/body) — the Skills tab's
+        /// View source; null when unavailable. Never throws.</summary>
         Task<string?> GetSkillBody(string skillCode, CancellationToken ct = default);
     }
 }

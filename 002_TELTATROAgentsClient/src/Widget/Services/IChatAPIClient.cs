@@ -52,6 +52,10 @@ namespace TELTATRO.Agents.Client.Widget.Services
         Task<List<VoiceInfo>> LoadVoices(string codesCsv, CancellationToken ct = default);
 
         void ClearHistory();
+        /// <summary>
+        /// Replaces the displayed history with the given messages and makes the given ID the current
+        /// conversation.
+        /// </summary>
         void SetConversation(string conversationID, List<ChatMessage> messages);
 
         /// <summary>

@@ -75,7 +75,7 @@ public static class ServiceCollectionExtensions
 
 		// SCOPED so each Blazor circuit (each tab) gets its own client instance.
 		services.AddScoped<IChatAPIClient>(sp => new AgentsChatAPIClient(
-			logger		 : sp.GetRequiredService<IErrorLogger>(),
+			errorLogger	 : sp.GetRequiredService<IErrorLogger>(),
 			http		 : sp.GetRequiredService<IHttpClientFactory>().CreateClient(HttpClientName),
 			agentCode	 : agentCode));
 
@@ -84,7 +84,7 @@ public static class ServiceCollectionExtensions
 		services.AddScoped<IBlockCatalogClient>(
 			sp => new BlockCatalogHttpClient(
 				http	 : sp.GetRequiredService<IHttpClientFactory>().CreateClient(HttpClientName),
-				logger	 : sp.GetRequiredService<IErrorLogger>()));
+				errorLogger : sp.GetRequiredService<IErrorLogger>()));
 
 		return services;
 	}
