@@ -10,12 +10,12 @@ namespace TELTATRO.Agents.Client;
 /// Typed HTTP client for the agents API. Every request carries the caller header and, when
 /// configured, the API key, both added in Build.
 /// </summary>
-public class AgentsApiClient : IAgentsApiClient, IUserPersonasClient
+public class AgentsAPIClient : IAgentsAPIClient, IUserPersonasClient
 {
     private readonly HttpClient _http;
-    private readonly AgentsApiClientOptions _options;
+    private readonly AgentsAPIClientOptions _options;
 
-    public AgentsApiClient(HttpClient http, IOptions<AgentsApiClientOptions> options)
+    public AgentsAPIClient(HttpClient http, IOptions<AgentsAPIClientOptions> options)
     {
         _options = options.Value;
         _http = http;
@@ -56,20 +56,20 @@ public class AgentsApiClient : IAgentsApiClient, IUserPersonasClient
     /// <summary>
     /// A null result (204/404) becomes an empty list, so callers never see null here.
     /// </summary>
-    public async Task<List<Agent>> GetAgentsAsync(bool includeInactive = false, CancellationToken ct = default)
+    public async Task<List<Agent>> GetAgents(bool includeInactive = false, CancellationToken ct = default)
         => await SendAsync<List<Agent>>(HttpMethod.Get, $"api/agents?includeInactive={(includeInactive ? "true" : "false")}", ct)
             ?? new List<Agent>();
 
-    public Task<Agent?> GetAgentAsync(string code, CancellationToken ct = default)
+    public Task<Agent?> GetAgent(string code, CancellationToken ct = default)
         => SendAsync<Agent>(HttpMethod.Get, $"api/agents/{Uri.EscapeDataString(code)}", ct);
 
-    public async Task<ChatTurnResponse> ChatAsync(
+    public async Task<ChatTurnResponse> Chat(
         string agentCode, string message,
         Guid? conversationID = null, string? referenceID = null, string? scopeKind = null,
         string? source = null, string? userIdentity = null,
         string? overrideModel = null, string? overrideProvider = null,
         string? extraSystemContext = null, Guid? selectedBusinessID = null,
-        CancellationToken ct = default)
+        IReadOnlyList<ChatAttachment>? attachments = null, CancellationToken ct = default)
     {
         var body = new
         {
@@ -82,7 +82,8 @@ public class AgentsApiClient : IAgentsApiClient, IUserPersonasClient
             overrideModel,
             overrideProvider,
             extraSystemContext,
-            selectedBusinessID
+            selectedBusinessID,
+            attachments
         };
         var resp = await SendAsync<ChatTurnResponse>(HttpMethod.Post, $"api/agents/{Uri.EscapeDataString(agentCode)}/chat", ct, body);
         // Unlike the other calls, a chat turn with no body is treated as an error rather than
@@ -90,13 +91,13 @@ public class AgentsApiClient : IAgentsApiClient, IUserPersonasClient
         return resp ?? throw new InvalidOperationException("Agents API returned no body");
     }
 
-    public async IAsyncEnumerable<ChatStreamChunk> StreamChatAsync(
+    public async IAsyncEnumerable<ChatStreamChunk> StreamChat(
         string agentCode, string message,
         Guid? conversationID = null, string? referenceID = null, string? scopeKind = null,
         string? source = null, string? userIdentity = null,
         string? overrideModel = null, string? overrideProvider = null,
         string? extraSystemContext = null, Guid? selectedBusinessID = null,
-        [EnumeratorCancellation] CancellationToken ct = default)
+        IReadOnlyList<ChatAttachment>? attachments = null, [EnumeratorCancellation] CancellationToken ct = default)
     {
         var body = new
         {
@@ -109,7 +110,8 @@ public class AgentsApiClient : IAgentsApiClient, IUserPersonasClient
             overrideModel,
             overrideProvider,
             extraSystemContext,
-            selectedBusinessID
+            selectedBusinessID,
+            attachments
         };
         using var req = Build(HttpMethod.Post, $"api/agents/{Uri.EscapeDataString(agentCode)}/chat/stream");
         req.Content = new StringContent(JsonSerializer.Serialize(body, Json), System.Text.Encoding.UTF8, "application/json");
@@ -143,26 +145,26 @@ public class AgentsApiClient : IAgentsApiClient, IUserPersonasClient
         }
     }
 
-    public async Task<List<AgentUserPersona>> ListUserPersonasAsync(string userIdentity, CancellationToken ct = default)
+    public async Task<List<AgentUserPersona>> ListUserPersonas(string userIdentity, CancellationToken ct = default)
         => await SendAsync<List<AgentUserPersona>>(HttpMethod.Get, $"api/user-personas?userIdentity={Uri.EscapeDataString(userIdentity)}", ct)
             ?? new List<AgentUserPersona>();
 
-    public Task<AgentUserPersona?> UpsertUserPersonaAsync(AgentUserPersona persona, CancellationToken ct = default)
+    public Task<AgentUserPersona?> UpsertUserPersona(AgentUserPersona persona, CancellationToken ct = default)
         => SendAsync<AgentUserPersona>(HttpMethod.Put, "api/user-personas", ct, persona);
 
     /// <summary>
     /// This overload sends no scope filter. The overload below adds scopeKind and referenceId only
     /// when they are non-null.
     /// </summary>
-    public async Task<List<Conversation>> ListConversationsAsync(string agentCode, int limit = 50, CancellationToken ct = default)
+    public async Task<List<Conversation>> ListConversations(string agentCode, int limit = 50, CancellationToken ct = default)
         => await SendAsync<List<Conversation>>(
                 HttpMethod.Get,
                 $"api/agents/{Uri.EscapeDataString(agentCode)}/conversations?limit={limit}",
                 ct)
             ?? new List<Conversation>();
 
-    public async Task<List<Conversation>> ListConversationsAsync(
-        string agentCode, string scopeKind, string referenceID,
+    public async Task<List<Conversation>> ListConversations(
+        string agentCode, string? scopeKind, string? referenceID,
         int limit = 50, CancellationToken ct = default)
     {
         var query = BuildQueryString(
@@ -176,8 +178,8 @@ public class AgentsApiClient : IAgentsApiClient, IUserPersonasClient
             ?? new List<Conversation>();
     }
 
-    public async Task<Guid?> GetResumableConversationAsync(
-        string agentCode, string scopeKind, string referenceID,
+    public async Task<Guid?> GetResumableConversation(
+        string agentCode, string? scopeKind, string? referenceID,
         int? idleMinutesOverride = null, CancellationToken ct = default)
     {
         var query = BuildQueryString(
@@ -210,6 +212,6 @@ public class AgentsApiClient : IAgentsApiClient, IUserPersonasClient
         public Guid ConversationId { get; set; }
     }
 
-    public Task<ConversationDetail?> GetConversationAsync(Guid id, CancellationToken ct = default)
+    public Task<ConversationDetail?> GetConversation(Guid id, CancellationToken ct = default)
         => SendAsync<ConversationDetail>(HttpMethod.Get, $"api/conversations/{id}", ct);
 }

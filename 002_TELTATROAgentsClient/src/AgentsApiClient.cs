@@ -6,7 +6,7 @@ namespace TELTATRO.Agents.Client;
 /// Tunables for the API client. Defaults target a service running in the same Coolify destination
 /// (so the dev URL points at the API container's intra-container port).
 /// </summary>
-public class AgentsApiClientOptions
+public class AgentsAPIClientOptions
 {
     /// <summary>Base URL of the TELTATRO.Agents.API service (without trailing slash). Default targets the intra-container HTTP port; HTTPS is provided by Coolify / reverse proxy in production.</summary>
     public string BaseUrl { get; set; } = "http://b3-agents-api:80";
@@ -95,6 +95,6 @@ public interface IAgentsApiClient
         }
         // The final chunk is always yielded, even when the reply is empty, so consumers can rely
         // on it to learn the conversation ID and stop reason and to detect the end of the turn.
-        yield return ChatStreamChunk.Final(resp.ConversationId, resp.StopReason);
+        yield return ChatStreamChunk.Final(resp.ConversationID, resp.StopReason);
     }
 }

@@ -23,7 +23,7 @@ namespace TELTATRO.Agents.Client
 		/// <summary>
 		/// Fetch a single agent by code.
 		/// </summary>
-		Task<Agent> GetAgent(string code, CancellationToken ct = default);
+		Task<Agent?> GetAgent(string code, CancellationToken ct = default);
 
 		/// <summary>
 		/// Sends one user turn. Null <paramref name="conversationID"/> starts a new conversation.
@@ -37,14 +37,14 @@ namespace TELTATRO.Agents.Client
 			Guid? selectedBusinessID = null, IReadOnlyList<ChatAttachment>? attachments = null, CancellationToken ct = default);
 
 		/// <summary>
-		/// Lists conversations, optionally filtered by agent code.
+		/// Lists the agent's conversations, newest first.
 		/// </summary>
-		Task<List<Conversation>> ListConversations(string? agentCode, int limit = 50, CancellationToken ct = default);
+		Task<List<Conversation>> ListConversations(string agentCode, int limit = 50, CancellationToken ct = default);
 
 		/// <summary>
 		/// Business-scoped history: conversations tied to a specific business (<paramref name="scopeKind"/> + <paramref name="referenceID"/>).
 		/// </summary>
-		Task<List<Conversation>> ListConversations(string? agentCode, string? scopeKind, string? referenceID,
+		Task<List<Conversation>> ListConversations(string agentCode, string? scopeKind, string? referenceID,
 			int limit = 50, CancellationToken ct = default);
 
 		/// <summary>
@@ -57,7 +57,7 @@ namespace TELTATRO.Agents.Client
 		/// <summary>
 		/// Fetch one conversation with all of its messages in order.
 		/// </summary>
-		Task<ConversationDetail> GetConversation(Guid id, CancellationToken ct = default);
+		Task<ConversationDetail?> GetConversation(Guid id, CancellationToken ct = default);
 
 		/// <summary>
 		/// Streams one user turn as text chunks followed by a terminal "done" chunk. By default the

@@ -13,6 +13,10 @@ namespace TELTATRO.Agents.Client
         /// personas or none.
         /// </summary>
         Task<List<AgentUserPersona>> ListUserPersonas(string userIdentity, CancellationToken ct = default);
-        Task<AgentUserPersona> UpsertUserPersona(AgentUserPersona persona, CancellationToken ct = default);
+
+        /// <summary>
+        /// Creates or updates a persona and returns it as stored.
+        /// </summary>
+        Task<AgentUserPersona?> UpsertUserPersona(AgentUserPersona persona, CancellationToken ct = default);
     }
 }
