@@ -11,13 +11,14 @@ namespace TELTATRO.Agents.Client.Widget.Models;
 public class BlockInfo
 {
 	/// <summary>
-	/// Display name shown in the dropdown and on the chat-input chip.
+	/// The block's code: its stable identifier, what the model later passes
+	/// back to read_block.
 	/// </summary>
 	public string Name {get; set;} = "";
 
 	/// <summary>
-	/// Stable identifier of the block, written into the staged @-mention
-	/// itself — what the model later passes back to read_block.
+	/// Human-friendly label shown in the dropdown and on the chat-input chip.
+	/// May be empty.
 	/// </summary>
 	public string FriendlyID {get; set;} = "";
 
