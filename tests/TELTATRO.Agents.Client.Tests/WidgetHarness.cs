@@ -1,0 +1,66 @@
+using System.Net;
+using System.Text;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using TELTATRO.Agents.Client.Widget.Services;
+
+namespace TELTATRO.Agents.Client.Tests;
+
+/// <summary>
+/// A fake Agents API for the widget's tests: each route ("GET api/models", "POST api/agents/a/chat/stream",
+/// matched on the path without its query) answers what the test sets; every request is recorded.
+/// </summary>
+public sealed class FakeAgentsApi : HttpMessageHandler
+{
+	public readonly Dictionary<string, Func<HttpResponseMessage>> Routes = new();
+	public readonly List<(string Route, string Query, string? Body)> Sent = new();
+
+	public FakeAgentsApi Json(string route, string json, HttpStatusCode status = HttpStatusCode.OK)
+	{
+		Routes[route] = () => new HttpResponseMessage(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+		return this;
+	}
+
+	/// <summary>A server-sent stream of the given events, each a JSON object.</summary>
+	public FakeAgentsApi Stream(string route, params string[] events)
+	{
+		var body = string.Concat(events.Select(e => "data: " + e + "\n\n"));
+		Routes[route] = () => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "text/event-stream") };
+		return this;
+	}
+
+	public IEnumerable<string?> BodiesOf(string route) => Sent.Where(s => s.Route == route).Select(s => s.Body);
+
+	protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+	{
+		var route = request.Method.Method + " " + request.RequestUri!.AbsolutePath.TrimStart('/');
+		var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(ct);
+		lock (Sent) Sent.Add((route, request.RequestUri.Query, body));
+		return Routes.TryGetValue(route, out var answer) ? answer() : new HttpResponseMessage(HttpStatusCode.NotFound);
+	}
+}
+
+public static class WidgetHarness
+{
+	public const string Agent = "helper";
+	public const string ConversationID = "11111111-2222-3333-4444-555555555555";
+
+	/// <summary>
+	/// A bunit context wired as a host wires the widget: AddB3AgentsChat and AddB3ChatDrafts over the fake
+	/// API, with JS interop answering defaults. Conversations are created with <see cref="ConversationID"/>.
+	/// </summary>
+	public static BunitContext Context(FakeAgentsApi api)
+	{
+		var ctx = new BunitContext();
+		ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+		api.Routes.TryAdd($"GET api/agents/{Agent}/conversations", () => Ok("[]"));
+		api.Routes.TryAdd($"POST api/agents/{Agent}/conversations", () => Ok($$"""{"id":"{{ConversationID}}"}"""));
+		ctx.Services.AddB3AgentsChat("http://agents.test", "key", Agent);
+		ctx.Services.AddB3ChatDrafts();
+		ctx.Services.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() => api));
+		return ctx;
+	}
+
+	private static HttpResponseMessage Ok(string json)
+		=> new(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+}
