@@ -4,7 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace TELTATRO.Agents.Client.Widget;
 
 /// <summary>
-/// The single backend <see cref="ChatPanel"/> uses — the widget holds one, not
+/// The single backend <see cref="ChatPanelView"/> uses — the widget holds one, not
 /// two parallel chat services. Wraps the caller-supplied <see cref="IAgentChatClient"/>
 /// (the preferred data path, e.g. embedded in the host) or the lifecycle
 /// <see cref="IChatAPIClient"/> (over HTTP, via <see cref="ChatAPIClientView"/>),
@@ -40,7 +40,7 @@ public sealed class ChatPanelClient
 
     /// <summary>
     /// True when this client was resolved from the same explicitly-passed client
-    /// instances. <see cref="ChatPanel"/> re-resolves when either parameter
+    /// instances. <see cref="ChatPanelView"/> re-resolves when either parameter
     /// changes, even from one non-null client to another.
     /// </summary>
     public bool IsResolvedFrom(IChatAPIClient? explicitChatAPIClient, IAgentChatClient? explicitAgentChatClient)

@@ -138,7 +138,7 @@ public static class ServiceCollectionExtensions
 		if (services.Any(d => d.ServiceType == typeof(IAgentChatClient)))
 			throw new InvalidOperationException(
 				"AddB3AgentChatClient has already been called. Register a second "
-				+ "IAgentChatClient manually, or pass it to ChatPanel's "
+				+ "IAgentChatClient manually, or pass it to ChatPanelView's "
 				+ "AgentChatClient parameter.");
 
 		services.TryAddSingleton<IChatMarkdownRenderer, BuiltInMarkdownRenderer>();
