@@ -413,7 +413,14 @@ namespace TELTATRO.Agents.Client.Widget
                 // That is why its UI work goes through InvokeAsync.
                 await Task.Run(() => DrainAndRenderAsync(reader), _cts!.Token);
             }
-            catch (OperationCanceledException) { }
+            catch (OperationCanceledException)
+            {
+                // A stop ends the drain at once while the client is still winding the turn down.
+                // Wait for it (bounded, as StopRunningReplyAndWait does), so the final render below
+                // no longer shows the turn running.
+                var giveUpAt = DateTime.UtcNow.AddSeconds(StopWaitSeconds);
+                while (ActiveChat.IsStreaming && DateTime.UtcNow < giveUpAt) await Task.Delay(50);
+            }
             catch (Exception ex)
             {
                 ErrorLogger.AddToErrorLog(ex, "StreamResponse error");
