@@ -32,12 +32,13 @@ window.B3Chat = (function () {
         },
 
         // Enter sends (Shift+Enter is a new line): the text is taken out of the box and handed
-        // to JsSendMessage, which puts it back when the send fails.
+        // to JsSendMessage, which puts it back when the send fails. The document listens, so a
+        // composer rendered anew under the same id (after the voice picker, the block catalog or
+        // the review card) still sends.
         bindEnterToSubmit(id, dotNetRef) {
-            const el = byId(id);
-            if (!el) return;
-            el.addEventListener("keydown", (e) => {
-                if (e.key !== "Enter" || e.shiftKey || e.isComposing) return;
+            document.addEventListener("keydown", (e) => {
+                const el = e.target;
+                if (el.id !== id || e.key !== "Enter" || e.shiftKey || e.isComposing) return;
                 e.preventDefault();
                 const text = el.value;
                 el.value = "";
@@ -46,12 +47,13 @@ window.B3Chat = (function () {
             });
         },
 
-        // Reports the text to JsDraftChanged once typing has paused for delayMs.
+        // Reports the text to JsDraftChanged once typing has paused for delayMs; the document
+        // listens, as for Enter.
         bindDraft(id, dotNetRef, delayMs) {
-            const el = byId(id);
-            if (!el) return;
             let timer = 0;
-            el.addEventListener("input", () => {
+            document.addEventListener("input", (e) => {
+                const el = e.target;
+                if (el.id !== id) return;
                 clearTimeout(timer);
                 timer = setTimeout(() => dotNetRef.invokeMethodAsync("JsDraftChanged", el.value), delayMs);
             });
