@@ -25,8 +25,7 @@ public class ChatPanelConversationTests
 	/// <summary>The last chat/stream request body, once one was sent.</summary>
 	private static JsonElement LastBody(FakeAgentsApi api)
 	{
-		string? body;
-		lock (api.Sent) body = api.BodiesOf(StreamRoute).LastOrDefault();
+		var body = api.BodiesOf(StreamRoute).LastOrDefault();
 		Assert.NotNull(body);
 		return JsonDocument.Parse(body).RootElement;
 	}

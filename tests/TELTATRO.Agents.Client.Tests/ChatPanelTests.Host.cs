@@ -324,8 +324,11 @@ public class ChatPanelHostTests
 		Assert.Equal(["hi"], chat.Sends);
 
 		await cut.InvokeAsync(() => chat.Finish("Hello"));
-		cut.WaitForAssertion(() => Assert.True(cut.Instance.CanSend));
-		Assert.Contains("Hello", cut.Find(".b3chat-msg.assistant").TextContent);
+		cut.WaitForAssertion(() =>
+		{
+			Assert.True(cut.Instance.CanSend);
+			Assert.Contains("Hello", cut.Find(".b3chat-msg.assistant").TextContent);
+		});
 	}
 
 	[Theory]

@@ -13,7 +13,10 @@ namespace TELTATRO.Agents.Client.Tests;
 public sealed class FakeAgentsApi : HttpMessageHandler
 {
 	public readonly Dictionary<string, Func<HttpResponseMessage>> Routes = new();
-	public readonly List<(string Route, string Query, string? Body)> Sent = new();
+	private readonly List<(string Route, string Query, string? Body)> _sent = new();
+
+	/// <summary>A copy of what was sent so far: the widget may still be sending in the background.</summary>
+	public List<(string Route, string Query, string? Body)> Sent { get { lock (_sent) return _sent.ToList(); } }
 
 	public FakeAgentsApi Json(string route, string json, HttpStatusCode status = HttpStatusCode.OK)
 	{
@@ -35,13 +38,17 @@ public sealed class FakeAgentsApi : HttpMessageHandler
 	{
 		var route = request.Method.Method + " " + request.RequestUri!.AbsolutePath.TrimStart('/');
 		var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(ct);
-		lock (Sent) Sent.Add((route, request.RequestUri.Query, body));
+		lock (_sent) _sent.Add((route, request.RequestUri.Query, body));
 		return Routes.TryGetValue(route, out var answer) ? answer() : new HttpResponseMessage(HttpStatusCode.NotFound);
 	}
 }
 
 public static class WidgetHarness
 {
+	/// <summary>Test classes run in parallel on a small machine, so a render may take longer than bunit's 1 s.</summary>
+	[System.Runtime.CompilerServices.ModuleInitializer]
+	internal static void WaitLonger() => BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+
 	public const string Agent = "helper";
 	public const string ConversationID = "11111111-2222-3333-4444-555555555555";
 
