@@ -5,22 +5,16 @@ using Bunit;
 using TELTATRO.Agents.Client.Widget;
 using TELTATRO.Agents.Client.Widget.Copy;
 using TELTATRO.Agents.Core;
+using static TELTATRO.Agents.Client.Tests.WidgetHarness;
 
 namespace TELTATRO.Agents.Client.Tests;
 
 /// <summary>The widget's conversation jobs (W1-W10) as a host page runs them, then the rules behind them.</summary>
 public class ChatPanelConversationTests
 {
-	private const string StreamRoute = $"POST api/agents/{WidgetHarness.Agent}/chat/stream";
 	private const string ListRoute = $"GET api/agents/{WidgetHarness.Agent}/conversations";
-	private const string Done = $$"""{"type":"done","conversationId":"{{WidgetHarness.ConversationID}}"}""";
-
-	private static string Text(string text) => JsonSerializer.Serialize(new { type = "text", text });
 
 	private static FakeAgentsApi Replying(string reply) => new FakeAgentsApi().Stream(StreamRoute, Text(reply), Done);
-
-	private static HttpResponseMessage Ok(string json)
-		=> new(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
 
 	/// <summary>The last chat/stream request body, once one was sent.</summary>
 	private static JsonElement LastBody(FakeAgentsApi api)

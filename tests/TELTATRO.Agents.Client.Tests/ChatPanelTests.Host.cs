@@ -8,6 +8,7 @@ using TELTATRO.Agents.Client.Widget.Models;
 using TELTATRO.Agents.Client.Widget.Services;
 using TELTATRO.Agents.Core;
 using ChatMessage = TELTATRO.Agents.Client.Widget.Models.ChatMessage;
+using static TELTATRO.Agents.Client.Tests.WidgetHarness;
 
 namespace TELTATRO.Agents.Client.Tests;
 
@@ -110,8 +111,6 @@ public class ChatPanelHostTests
 		public void Announce() => RunningTurnAvailable?.Invoke();
 	}
 
-	private const string StreamRoute = $"POST api/agents/{WidgetHarness.Agent}/chat/stream";
-	private const string Done = $$"""{"type":"done","conversationId":"{{WidgetHarness.ConversationID}}"}""";
 
 	/// <summary>A context wired as a host that supplies its own client through AddB3AgentChatClient.</summary>
 	private static BunitContext Host(FakeChat chat)

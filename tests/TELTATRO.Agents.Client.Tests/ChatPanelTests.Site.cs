@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using TELTATRO.Agents.Client.Widget;
 using TELTATRO.Agents.Client.Widget.Services;
+using static TELTATRO.Agents.Client.Tests.WidgetHarness;
 
 namespace TELTATRO.Agents.Client.Tests;
 
@@ -16,11 +17,7 @@ namespace TELTATRO.Agents.Client.Tests;
 public class ChatPanelSiteTests
 {
 	private const string Conv = WidgetHarness.ConversationID;
-	private const string StreamRoute = $"POST api/agents/{WidgetHarness.Agent}/chat/stream";
-	private const string Done = $$"""{"type":"done","conversationId":"{{Conv}}"}""";
 	private const string History = """[{"role":"user","content":"Make the header blue"},{"role":"assistant","content":"The header is blue now."}]""";
-
-	private static string Text(string text) => JsonSerializer.Serialize(new { type = "text", text });
 
 	private static string? Field(string? body, string name)
 		=> JsonDocument.Parse(body!).RootElement.GetProperty(name).GetString();

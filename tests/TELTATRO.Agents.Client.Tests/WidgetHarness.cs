@@ -51,6 +51,11 @@ public static class WidgetHarness
 
 	public const string Agent = "helper";
 	public const string ConversationID = "11111111-2222-3333-4444-555555555555";
+	public const string StreamRoute = $"POST api/agents/{Agent}/chat/stream";
+	public const string Done = $$"""{"type":"done","conversationId":"{{ConversationID}}"}""";
+
+	/// <summary>A <c>text</c> event of the stream.</summary>
+	public static string Text(string text) => System.Text.Json.JsonSerializer.Serialize(new { type = "text", text });
 
 	/// <summary>
 	/// A bunit context wired as a host wires the widget: AddB3AgentsChat and AddB3ChatDrafts over the fake
@@ -68,6 +73,6 @@ public static class WidgetHarness
 		return ctx;
 	}
 
-	private static HttpResponseMessage Ok(string json)
+	public static HttpResponseMessage Ok(string json)
 		=> new(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
 }

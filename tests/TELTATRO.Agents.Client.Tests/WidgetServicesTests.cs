@@ -8,13 +8,13 @@ using TELTATRO.Agents.Client.Widget.Models;
 using TELTATRO.Agents.Client.Widget.Services;
 using TELTATRO.Agents.Core;
 using TELTATRO.Common.SimpleLogging.Console;
+using static TELTATRO.Agents.Client.Tests.WidgetHarness;
 
 namespace TELTATRO.Agents.Client.Tests;
 
 public class WidgetServicesTests
 {
 	private const string Agent = WidgetHarness.Agent;
-	private const string StreamRoute = $"POST api/agents/{Agent}/chat/stream";
 	private const string CreateRoute = $"POST api/agents/{Agent}/conversations";
 
 	private static ServiceProvider Services(FakeAgentsApi api, string agent = Agent)
