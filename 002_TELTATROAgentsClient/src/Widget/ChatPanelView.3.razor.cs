@@ -418,8 +418,7 @@ namespace TELTATRO.Agents.Client.Widget
                 // A stop ends the drain at once while the client is still winding the turn down.
                 // Wait for it (bounded, as StopRunningReplyAndWait does), so the final render below
                 // no longer shows the turn running.
-                var giveUpAt = DateTime.UtcNow.AddSeconds(StopWaitSeconds);
-                while (ActiveChat.IsStreaming && DateTime.UtcNow < giveUpAt) await Task.Delay(50);
+                await WaitForClientTurnEnd(DateTime.UtcNow.AddSeconds(StopWaitSeconds));
             }
             catch (Exception ex)
             {
@@ -484,13 +483,18 @@ namespace TELTATRO.Agents.Client.Widget
 
         private void CancelTrailingRender()
         {
-            // Cancel AND clear so a concurrently-running ScheduleTrailingRender
-            // can't leave us stranded in "pending forever" state with no
-            // sibling to reset the flag.
-            _trailingRenderCts?.Cancel();
-            _trailingRenderCts = null;
-            // The flag is reset here because a cancelled trailing render never clears it itself.
+            // The flag is reset here so a trailing render left pending by the finished turn's drain
+            // cannot keep the next turn from scheduling its own.
             Interlocked.Exchange(ref _trailingRenderPending, 0);
+        }
+
+        // Waits, until giveUpAt at the latest, for the chat client to wind its turn down.
+        private async Task WaitForClientTurnEnd(DateTime giveUpAt)
+        {
+            while (ActiveChat.IsStreaming && DateTime.UtcNow < giveUpAt)
+            {
+                await Task.Delay(50);
+            }
         }
 
         // Keep a finished turn's error blocks, pinned to the turn's last
@@ -858,10 +862,7 @@ namespace TELTATRO.Agents.Client.Widget
                 try
                 {
                     CancelStream();
-                    while (ActiveChat.IsStreaming && DateTime.UtcNow < giveUpAt)
-                    {
-                        await Task.Delay(50);
-                    }
+                    await WaitForClientTurnEnd(giveUpAt);
                 }
                 finally
                 {

@@ -60,6 +60,15 @@ public partial class ChatPanelView : ComponentBase, IDisposable
 
 	#endregion
 
+	/// <summary>One welcome-screen button: its icon and label, and the starter prompt it sends.</summary>
+	public sealed class WelcomeAction
+	{
+		public string ID { get; set; } = "";
+		public string Label { get; set; } = "";
+		public string Icon { get; set; } = "";
+		public string StarterPrompt { get; set; } = "";
+	}
+
 	/// <summary>
 	/// Welcome actions shown by the <c>ChatPanel.WelcomeScreen</c> host component when
 	/// no host override is configured. Pure TELTATRO business lingo
@@ -75,15 +84,6 @@ public partial class ChatPanelView : ComponentBase, IDisposable
 	///   * wallpaper    — banner art / "change homepage banner"
 	///   * chat_bubble  — free-form / "something else"
 	/// </summary>
-	/// <summary>One welcome-screen button: its icon and label, and the starter prompt it sends.</summary>
-	public sealed class WelcomeAction
-	{
-		public string ID { get; set; } = "";
-		public string Label { get; set; } = "";
-		public string Icon { get; set; } = "";
-		public string StarterPrompt { get; set; } = "";
-	}
-
 	private static readonly List<WelcomeAction> _defaultBusinessWelcome = new()
 	{
 		new WelcomeAction { ID = "edit-text",

@@ -59,7 +59,6 @@ public partial class ChatPanelView : ComponentBase, IDisposable
     /// </summary>
     private DotNetObjectReference<ChatPanelView>? _dotNetRef;
     private CancellationTokenSource? _cts;            // per-turn cancellation
-    private CancellationTokenSource? _trailingRenderCts; // debounce timer for trailing render
     private int _trailingRenderPending; // coalescing flag: 0 = idle, 1 = pending
     private TaskCompletionSource? _turnDone;          // each turn's own completion signal — WaitForRunningTurnAsync awaits this, never the shared source
     private bool _turnWasStopped;                     // transient: stream ended because the user clicked Stop
