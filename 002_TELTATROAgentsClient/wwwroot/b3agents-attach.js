@@ -102,21 +102,20 @@ export function wire(root, main, fileInput, dotNetRef, sliceChars) {
         sendAll(dotNetRef, files.map((file) => ({ file, isFolder: null })), sliceBytes);
     };
 
-    fileInput.addEventListener("change", onChange);
-    main.addEventListener("dragenter", onDragOver);
-    main.addEventListener("dragover", onDragOver);
-    main.addEventListener("dragleave", onDragLeave);
-    main.addEventListener("drop", onDrop);
-    root.addEventListener("paste", onPaste);
+    // One table serves both wiring and dispose, so they can't drift apart.
+    const listeners = [
+        [fileInput, "change", onChange],
+        [main, "dragenter", onDragOver],
+        [main, "dragover", onDragOver],
+        [main, "dragleave", onDragLeave],
+        [main, "drop", onDrop],
+        [root, "paste", onPaste],
+    ];
+    for (const [el, type, handler] of listeners) el.addEventListener(type, handler);
 
     return {
         dispose() {
-            fileInput.removeEventListener("change", onChange);
-            main.removeEventListener("dragenter", onDragOver);
-            main.removeEventListener("dragover", onDragOver);
-            main.removeEventListener("dragleave", onDragLeave);
-            main.removeEventListener("drop", onDrop);
-            root.removeEventListener("paste", onPaste);
+            for (const [el, type, handler] of listeners) el.removeEventListener(type, handler);
         }
     };
 }
