@@ -1,6 +1,7 @@
 // Browser side of the chat panel: the functions ChatPanelView and CopyButton call as B3Chat.*.
 window.B3Chat = (function () {
     const byId = (id) => document.getElementById(id);
+    let bubbleOpened = false;
 
     // Grows a textarea with its text; "rows" stays the smallest height.
     function resize(el) {
@@ -136,13 +137,13 @@ window.B3Chat = (function () {
             localStorage.removeItem(key);
         },
 
-        // Whether the panel was already opened in this browser tab's session.
+        // Whether the panel was already opened since this page loaded; a reload clears it.
         wasBubbleAlreadyOpened() {
-            return sessionStorage.getItem("b3chat:bubbleOpened") === "1";
+            return bubbleOpened;
         },
 
         markBubbleOpened() {
-            sessionStorage.setItem("b3chat:bubbleOpened", "1");
+            bubbleOpened = true;
         },
 
         hardReload() {

@@ -191,12 +191,16 @@ app.MapPut("api/user-personas", (AgentUserPersona persona) =>
 
 app.MapGet("api/site-assistant/status", (string? convID, string? hostApp) =>
 {
-	int count;
+	List<SiteChange> pending;
 	lock (store.Lock)
-		count = Guid.TryParse(convID, out var id)
-			? store.Pending.Count(p => p.ConversationID == id && (string.IsNullOrEmpty(hostApp) || p.HostApp == hostApp))
-			: 0;
-	return new { hasPending = count > 0, count, action = count > 0 ? "publish" : "none" };
+		pending = Guid.TryParse(convID, out var id)
+			? store.Pending.Where(p => p.ConversationID == id && (string.IsNullOrEmpty(hostApp) || p.HostApp == hostApp)).ToList()
+			: new();
+	// A page, style, script, image or text file is live once the page reloads; source files must be built first.
+	string[] built = [".razor", ".cs", ".cshtml"];
+	bool mustBuild = pending.Any(p => built.Contains(Path.GetExtension(p.File), StringComparer.OrdinalIgnoreCase));
+	string action = pending.Count == 0 ? "none" : mustBuild ? "publish" : "refresh";
+	return new { hasPending = pending.Count > 0, count = pending.Count, action };
 });
 
 app.MapGet("api/site-assistant/reload-status", (string hostApp, long since) =>
