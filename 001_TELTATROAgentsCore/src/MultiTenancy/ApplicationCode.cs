@@ -10,7 +10,7 @@ public static class ApplicationCode
     /// Lowercase letters, digits and underscores only. Examples: "hr_app" matches, while "HR-App"
     /// and an empty string do not.
     /// </summary>
-    public const string Pattern = @"^[a-z0-9_]+$";
+    public const string Pattern = @"^[a-z0-9_]+\z";
     static readonly Regex _re = new Regex(Pattern, RegexOptions.Compiled);
     /// <summary>
     /// Returns false for null or empty before running the regex, so no exception can come from the

@@ -365,7 +365,7 @@ namespace TELTATRO.Agents.Client.Widget
                 var last = msgs[msgs.Count - 1];
                 if (last.Role != "assistant") return false;
                 var content = last.Content ?? "";
-                var tail = (content.Length > DraftReportDelayMs ? content[^DraftReportDelayMs..] : content).ToLowerInvariant();
+                var tail = (content.Length > ApprovalCueTailChars ? content[^ApprovalCueTailChars..] : content).ToLowerInvariant();
                 return _approvalCues.Any(c => tail.Contains(c));
             }
         }
@@ -560,10 +560,15 @@ namespace TELTATRO.Agents.Client.Widget
             }
             finally
             {
-                cts.Dispose();
                 // A cancelled poll (rapid clicks → new poll start) must not clobber the new poll's
-                // active banner or its _pollCts reference.
-                if (_pollCts == cts) _pollCts = null;
+                // active banner or its _pollCts reference. The loop may have ended off the render
+                // context, and _pollCts is cancelled on it, so the field is cleared and the source
+                // disposed there.
+                await InvokeAsync(() =>
+                {
+                    if (_pollCts == cts) _pollCts = null;
+                    cts.Dispose();
+                });
                 // Only the newest poll clears the active flag. An older poll that ends late must
                 // not hide the banner of the poll that replaced it.
                 if (_pollGeneration == generation)

@@ -320,11 +320,11 @@ public partial class ChatPanelView : ComponentBase, IDisposable
                 file.MediaType)).ToList();
 
             // Not tied to any token, so the reply's cancellation does not stop the handover. A
-            // cancellation thrown from here is not caught below and reaches the caller.
+            // cancellation thrown from here, such as a client timeout, is a failed handover.
             await attachments.StoreAttachmentsForNextTurn(
                 new StoreAttachmentsRequest(drafts), CancellationToken.None);
         }
-        catch (Exception e) when (e is not OperationCanceledException)
+        catch (Exception e)
         {
             ErrorLogger.AddToErrorLog(e, "The attached files could not be saved; the message was held back.");
 
@@ -1028,14 +1028,18 @@ public partial class ChatPanelView : ComponentBase, IDisposable
     private void AddToast(string text, string icon, string color)
     {
         var toast = new ToastEntry { Text = text, Icon = icon, Color = color };
-        _toasts.Add(toast);
+        // The list is only changed on the renderer's thread, which also reads it to render.
+        _ = InvokeAsync(() => _toasts.Add(toast));
 
         // Auto-remove after 4 seconds.
         _ = Task.Run(async () =>
         {
             await Task.Delay(4000);
-            _toasts.Remove(toast);
-            await InvokeAsync(StateHasChanged);
+            await InvokeAsync(() =>
+            {
+                _toasts.Remove(toast);
+                StateHasChanged();
+            });
         });
     }
 

@@ -122,6 +122,8 @@ public partial class ChatPanelView : ComponentBase, IDisposable
 		"okay to proceed", "ready to proceed", "may i proceed", "say the word",
 		"give me the go", "let me know if i should", "approve",
 	};
+	// How much of the end of the last assistant message is searched for a cue.
+	private const int ApprovalCueTailChars = 300;
 
 	private string _autoReloadStatus = "";
 	/// <summary>Current required action (Refresh/Reboot).</summary>

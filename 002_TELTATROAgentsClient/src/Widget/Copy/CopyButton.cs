@@ -28,6 +28,7 @@ enum CopyState { Ready = 0, Copied = 1, Failed = 2 }
 CopyState _state = CopyState.Ready;
 string _announcement = "";
 CancellationTokenSource? _revert;
+bool _disposed;
 
 protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
 {
@@ -82,6 +83,9 @@ catch (Exception)
 _state = CopyState.Failed;
 _announcement = "Copy failed";
 }
+// A click made while this one awaited the clipboard may have started its revert already.
+CancelRevert();
+if (_disposed) return;
 // A failed attempt needs longer: the person has just learned the copy did not work.
 _ = RevertAfter(_state == CopyState.Copied ? CopiedDuration : FailedDuration, (_revert = new()).Token);
 }
@@ -112,5 +116,5 @@ void CancelRevert() { _revert?.Cancel(); _revert?.Dispose(); _revert = null; }
 /// <summary>
 /// Stops a pending revert so it cannot re-render a component that has been removed.
 /// </summary>
-public void Dispose() => CancelRevert();
+public void Dispose() { _disposed = true; CancelRevert(); }
 }

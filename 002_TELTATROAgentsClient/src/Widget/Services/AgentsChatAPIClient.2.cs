@@ -82,14 +82,13 @@ public class AgentsChatAPIClient : IChatAPIClient, IDisposable
 
         // The background task is not awaited; errors surface only as Error events on the channel,
         // and the finally block in StreamFromAgents always completes the writer so readers never
-        // hang. If the token is already cancelled, Task.Run does not start the delegate, and then
-        // the channel is never completed.
+        // hang. Task.Run gets no token, so the delegate starts even when the token is already
+        // cancelled.
         _ = Task.Run(
             () => StreamFromAgents(
                 eventChannel.Writer, userMessage, model, provider, hostApp,
                 currentRoute, routeLabel, extraSystemContext, voiceCode,
-                cancellationToken),
-            cancellationToken);
+                cancellationToken));
         return eventChannel.Reader;
     }
 
@@ -170,7 +169,7 @@ public class AgentsChatAPIClient : IChatAPIClient, IDisposable
                 }
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // Preserve partial response
             var partial = fullResponse.ToString();

@@ -60,7 +60,9 @@ public class AgentsChatApiClient : IChatApiClient, IDisposable
         // The stream runs on a background task and this method returns the reader at once; the
         // caller drains events while they are written. The task is not awaited, so its failures
         // surface only as an Error event on the channel, never as an exception here.
-        _ = Task.Run(() => StreamFromAgentsAsync(channel.Writer, userMessage, model, provider, hostApp, currentRoute, routeLabel, extraSystemContext, voiceCode, cancellationToken), cancellationToken);
+        // Task.Run gets no token, so the task starts, and completes the channel, even when the token
+        // is already cancelled.
+        _ = Task.Run(() => StreamFromAgentsAsync(channel.Writer, userMessage, model, provider, hostApp, currentRoute, routeLabel, extraSystemContext, voiceCode, cancellationToken));
         return channel.Reader;
     }
 
@@ -100,10 +102,11 @@ public class AgentsChatApiClient : IChatApiClient, IDisposable
             await using var stream = await resp.Content.ReadAsStreamAsync(ct);
             using var reader = new StreamReader(stream);
 
-            while (!reader.EndOfStream)
+            while (true)
             {
                 ct.ThrowIfCancellationRequested();
                 var line = await reader.ReadLineAsync(ct);
+                if (line is null) break;
                 // Only "data: " lines carry events; blank separators, comments and other SSE
                 // fields are skipped. A "data:" line without the space after the colon is also
                 // skipped.
@@ -122,7 +125,7 @@ public class AgentsChatApiClient : IChatApiClient, IDisposable
                 }
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // Stop button or navigation. Persist whatever streamed so the visible
             // answer doesn't silently vanish — matches the "stays as-is" UX.

@@ -28,8 +28,8 @@ public abstract class ChatClientBase : IAgentChatClient, IChatTurnControl, IStop
     /// </summary>
     private readonly AsyncLocal<ChatTurnScreen> _turnScreen = new();
     /// <summary>
-    /// _turnLock guards only _runningTurn. _displayLock only serialises writers of
-    /// _displayMessages; readers take no lock.
+    /// _turnLock guards only _runningTurn and IsStoppingPrevious. _displayLock only serialises
+    /// writers of _displayMessages; readers take no lock.
     /// </summary>
     private readonly object _turnLock = new();
     private readonly object _displayLock = new();
@@ -251,10 +251,10 @@ public abstract class ChatClientBase : IAgentChatClient, IChatTurnControl, IStop
                 // Reset before RaiseTurnState, so handlers already see IsStreaming false and
                 // CanSend restored.
                 IsStreaming = false;
-                IsStoppingPrevious = false;
-                CurrentStatus = "";
                 lock (_turnLock)
                 {
+                    IsStoppingPrevious = false;
+                    CurrentStatus = "";
                     if (ReferenceEquals(_runningTurn, turn)) _runningTurn = null;
                 }
             }
@@ -310,12 +310,16 @@ public abstract class ChatClientBase : IAgentChatClient, IChatTurnControl, IStop
     public async System.Threading.Tasks.Task StopForNewChat(System.Threading.CancellationToken ct = default)
     {
         RunningChatTurn running;
-        lock (_turnLock) running = _runningTurn;
-        if (running is null) return;
+        lock (_turnLock)
+        {
+            running = _runningTurn;
+            if (running is null) return;
 
-        // Blocks CanSend and CaptureTurnStatus updates until RunTurn's finally clears it.
-        IsStoppingPrevious = true;
-        CurrentStatus = StoppingPreviousStatus;
+            // Blocks CanSend and CaptureTurnStatus updates until RunTurn's finally clears it. Set
+            // under _turnLock, so a run whose cleanup has begun clears it after this.
+            IsStoppingPrevious = true;
+            CurrentStatus = StoppingPreviousStatus;
+        }
         RaiseTurnState(ChatTurnState.StoppingPrevious);
         running.Cancel();
         // Waits for the run to end, not just for cancellation. ct cancels only this wait. If it
