@@ -39,7 +39,7 @@ public class ChatChunk
     public string? InputJson { get; init; }               // for tool_use input deltas
     public string? ThinkingText { get; init; }            // thinking block content
     public string? ThinkingSignature { get; init; }       // thinking block signature
-    public string? StopReason { get; init; }              // on Done
+    public string? StopReason { get; init; }              // on MessageStop
     public string? Model { get; init; }
     /// <summary>
     /// Token counts only carry values on the chunks that report usage; elsewhere they are zero.

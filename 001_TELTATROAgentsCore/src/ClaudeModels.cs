@@ -1,14 +1,14 @@
 namespace TELTATRO.Agents.Core;
 
 /// <summary>
-/// The picker's single source of truth (CHAT-11 Phase 10, commitment 1):
+/// The picker's single source of truth:
 /// the live assistant defaults through PickerLineup, and chatmodel.v13
 /// seeds rows from the same array - so rolling the lineup to the next
 /// generation is an edit here plus a pack version bump, nothing else.
 /// </summary>
 public static class ClaudeModels
 {
-    /// <summary>The platform's shared default model (AGT-10) - Boardroom
+    /// <summary>The platform's shared default model - Boardroom
     /// resolves models straight from its own registry, but must speak the
     /// same ids as the rest of the platform. Kept in step by
     /// TestProviderModelSeedPin (Core.Tests).</summary>
@@ -22,15 +22,15 @@ public static class ClaudeModels
         model.StartsWith("claude-3") || model.StartsWith("claude-opus-4")
      || model.StartsWith("claude-sonnet-4") || model.StartsWith("claude-haiku-3");
 
-    /// <summary>Always-thinking models (CHAT-12) - Claude decides when to
+    /// <summary>Always-thinking models - Claude decides when to
     /// reason, and every request also carries the task budget knob.</summary>
     public static bool IsAlwaysThinking(string model) =>
         model.StartsWith("claude-fable-") || model.StartsWith("claude-mythos-");
 
-    /// <summary>Sampling controls removed on this model (CHAT-12) - its
+    /// <summary>Sampling controls removed on this model - its
     /// requests omit temperature and top-p entirely or get a 400. Boardroom
     /// sends neither for any claude- model; other clients gate on this. The
-    /// claude- prefix predates CHAT-12 and is kept as-is so unrecognised ids
+    /// claude- prefix predates this rule and is kept as-is so unrecognised ids
     /// fall through to omitting them too, same as under the old code.</summary>
     public static bool IsSamplingRemoved(string model) =>
         IsAlwaysThinking(model) || model.StartsWith(PlatformDefault) || model.StartsWith("claude-sonnet-5")
@@ -45,8 +45,8 @@ public static class ClaudeModels
         model.StartsWith(PlatformDefault) || model.StartsWith("claude-sonnet-5")
      || model.StartsWith("claude-opus-4-7") || model.StartsWith("claude-opus-4-8");
 
-    /// <summary>Models that accept a server-side fallback request (CHAT-12
-    /// Phase 6) - the always-thinking tier and the platform default. That is
+    /// <summary>Models that accept a server-side fallback request - the
+    /// always-thinking tier and the platform default. That is
     /// why the fallback slot is hidden whenever the conversation's main model
     /// isn't on this list; the capability gate and the chip visibility are
     /// the same rule.</summary>
@@ -58,7 +58,7 @@ public static class ClaudeModels
     /// registry is seeded with - one table, so the UI and v13 can't drift.
     /// The picker shows this fixed set regardless of the disabled flag;
     /// models disabled by v12 stay pickable so a saved selection still
-    /// resolves through the alias (CHAT-11).</summary>
+    /// resolves through the alias.</summary>
     public static readonly (string Code, string Display, int InCpm, int OutCpm, int Context)[] PickerLineup =
     {
         ("claude-fable-5", "Claude Fable 5", 10, 50, 1_000_000),

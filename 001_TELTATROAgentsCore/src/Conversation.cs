@@ -22,7 +22,7 @@ public class Conversation
     /// embeddable widget), a scheduled job, or the agent calling out.
     /// The conversation has to know the answer so anything acting on
     /// it can weigh who - and what - set it off. Defaults to user.
-    /// Named after Chat CHAT-15's "entry point": independent of the
+    /// Named for the chat's "entry point": independent of the
     /// running application an agent plugin happens to register.</summary>
     public string Source { get; set; } = UserSource;
 

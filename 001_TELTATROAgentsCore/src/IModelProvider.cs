@@ -14,7 +14,7 @@ public interface IModelProvider
     /// </summary>
     string FriendlyID { get; }   // "claude-api", "openai", "mock" - validator enforces the pattern at registration
 
-    // Both methods are request-parameterized (CHAT-11) - the claude-api client derives the provider
+    // Both methods are request-parameterized - the claude-api client derives the provider
     // from req.Model via the Agents-DB model registry, so one instance serves every adapter-claude
     // provider row. Other clients may ignore whichever parts of the request their family doesn't use.
     Task<ChatResponse> Chat(ChatRequest req, CancellationToken ct);

@@ -31,7 +31,7 @@ public class JobResult
         new JobResult { Success = false, Message = message };
 }
 
-// One execution of one job - the history D-009 keeps when the table
+// One execution of one job - the history kept when the table
 // fills in (last N runs per job, manual triggers included).
 public class JobRunRecord
 {
@@ -58,7 +58,7 @@ public class JobRunRecord
     public string TriggeredBy { get; set; } = "schedule"; // schedule | run-now
 }
 // No BusinessID on Message. The business-key plumbing was retired
-// when multi-business landed (DPA-001 / Boardroom CHAT-7): a
+// when multi-business landed: a
 // Boardroom conversation has no business namespace to scope by, and
 // the column would only ever be null. Adding it back later is a
 // one-line nullable column with no migration cost. ToolUseID moves
@@ -96,8 +96,8 @@ public class Message
     public List<MessageAttachment> Attachments { get; set; } = new();
     /// <summary>Claude's signature on this message's thinking block -
     /// what lets adaptive mode carry reasoning across tool rounds with
-    /// prompt caching intact. Captured at db6 and, per the CHAT-12
-    /// decision, persisted here (no migration - message history isn't
+    /// prompt caching intact. Captured at db6 and persisted here
+    /// (no migration - message history isn't
     /// part of the declared-prefix ceremony).</summary>
     public string? ThinkingSignature { get; set; }
     /// <summary>
@@ -155,7 +155,7 @@ public class MessageAttachment
     /// image/document kinds. Kept off the wire (chat serialization never
     /// sends it) and out of conversation listings - it rides along only on
     /// explicit message loads, and only the newest few messages' get
-    /// re-sent to the model (CHAT-16). Text kinds carry ExtractedText
+    /// re-sent to the model. Text kinds carry ExtractedText
     /// instead; persisted as bytea.</summary>
     [JsonIgnore]
     public string Base64Data { get; set; } = "";

@@ -6,7 +6,7 @@ namespace TELTATRO.Agents.Core;
 
 /// <summary>
 /// Provider definitions live in SQL rather than config because the set is
-/// open-ended (D-008's "any provider is code and no retraining" commitment)
+/// open-ended (the "any provider is code and no retraining" commitment)
 /// and has admin-managed secrets to go with it. Boardroom only - the shared
 /// DB has no provider table until Chat-db-platform adopts the pattern.
 /// </summary>
@@ -42,7 +42,7 @@ public class ModelProvider
 }
 
 /// <summary>
-/// Per-model capabilities and pricing - CHAT-11's registry. Keyed on
+/// Per-model capabilities and pricing - the model registry. Keyed on
 /// (ProviderID, ModelCode): the same model id can mean different things
 /// or cost different amounts under different providers. IModelProvider
 /// clients stay stateless - callers (the resolver, the recorders) pass
@@ -87,7 +87,7 @@ public class ToolInvocationContext
     /// </summary>
     public Guid ConversationID { get; set; }
     public string? UserIdentity { get; set; }
-    /// <summary>The agent serving this conversation (AGT-8) -
+    /// <summary>The agent serving this conversation -
     /// credential provision tools route the key to that agent's
     /// own secret env var.</summary>
     public string AgentCode { get; set; } = "";
@@ -95,20 +95,20 @@ public class ToolInvocationContext
     /// The raw tool arguments from the model. Each tool validates them against its own InputSchema.
     /// </summary>
     public JsonElement Input { get; set; }
-    /// <summary>Chat AGT-9: how deep this invocation sits in the ask-agent
+    /// <summary>How deep this invocation sits in the ask-agent
     /// chain - the root user turn is 0, each nested reply one more. The
     /// orchestrator raises it only on a reply turn started by ask-agent.
     /// </summary>
     public int AskAgentDepth { get; set; }
-    /// <summary>Host-supplied JSON blob (Chat CHAT-16) - the embedding app's
+    /// <summary>Host-supplied JSON blob - the embedding app's
     /// context for this turn, parsed from the request envelope and treated
     /// as opaque. Null when the surface supplied nothing. Tools that act on
-    /// the host's account work (BUS-002: the business scope tools) read
+    /// the host's account work (the business scope tools) read
     /// their scoping from here rather than from session state.</summary>
     public string? HostApp { get; set; }
     /// <summary>The business picked in the host app, carried on the host
     /// context. Pre-resolved so the business cloud tool routes to the right
-    /// management server without its own lookup (AGT-10: Boardroom owns the
+    /// management server without its own lookup (Boardroom owns the
     /// installation registry, so the host never resolves installation data).
     /// Null whenever the conversation isn't scoped to one business.</summary>
     public Guid? SelectedBusinessID { get; set; }

@@ -91,7 +91,7 @@ public interface IAgentsApiClient
         {
             // The whole reply arrives as one delta because ChatAsync has already finished the
             // turn; consumers that append deltas still end up with the full text.
-            yield return ChatStreamChunk.TextDelta(resp.Reply!);
+            yield return ChatStreamChunk.TextDelta(resp.Reply);
         }
         // The final chunk is always yielded, even when the reply is empty, so consumers can rely
         // on it to learn the conversation ID and stop reason and to detect the end of the turn.

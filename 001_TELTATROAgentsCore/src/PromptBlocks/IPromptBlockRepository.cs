@@ -12,7 +12,7 @@ namespace TELTATRO.Agents.Core.PromptBlocks;
 /// </summary>
 public interface IPromptBlockRepository
 {
-    /// <summary>Active blocks with effective text. CHAT-13.5 - called per-message by PromptAssembler.</summary>
+    /// <summary>Active blocks with effective text. Called per-message by PromptAssembler.</summary>
     Task<IReadOnlyList<PromptBlock>> ListActive(CancellationToken ct = default);
 
     /// <summary>All blocks (active + disabled) with effective text. Powers /v1/admin/prompt-blocks.</summary>
@@ -21,7 +21,7 @@ public interface IPromptBlockRepository
     /// <summary>Single block by name, effective text resolved. Null if neither stock nor custom defines it.</summary>
     Task<PromptBlock?> GetByCode(string code, CancellationToken ct = default);
 
-    /// <summary>Create or update the custom layer. Promotes the block: Source=custom, writes Source field. CHAT-13.6.</summary>
+    /// <summary>Create or update the custom layer. Promotes the block: Source=custom, writes Source field.</summary>
     Task<PromptBlock> Upsert(PromptBlock block, CancellationToken ct = default);
 
     /// <summary>Flip a custom block to disabled. Stock-only blocks aren't affected (their file is still loaded until restart).</summary>

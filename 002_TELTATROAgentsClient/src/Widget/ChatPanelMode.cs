@@ -1,7 +1,7 @@
 namespace TELTATRO.Agents.Client.Widget
 {
     /// <summary>
-    /// How a <see cref="AgentChatWidget"/> lays itself out.
+    /// How a <see cref="ChatPanelView"/> lays itself out.
     ///  - Panel    : a floating bubble that toggles a chat panel (fixed size relative to the
     ///               embedding host page) — the original widget layout; the constrained,
     ///               collapsible side panel and the default rendering.

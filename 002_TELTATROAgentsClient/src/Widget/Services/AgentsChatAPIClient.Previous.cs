@@ -505,19 +505,15 @@ public class AgentsChatAPIClient : IChatAPIClient, IDisposable
             var json = await resp.Content.ReadAsStringAsync(ct);
             using var doc = JsonDocument.Parse(json);
 
-            return doc.RootElement.EnumerateArray().Select(e =>
+            return doc.RootElement.EnumerateArray().Select(e => new VoiceInfo
             {
-                var v = new VoiceInfo
-                {
-                    FriendlyID = e.TryGetProperty("code", out var code) ? code.GetString() ?? "" : "",
-                    Name = e.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "",
-                    Tagline = e.TryGetProperty("tagline", out var tl) ? tl.GetString() ?? "" : "",
-                    Kind = e.TryGetProperty("kind", out var k) ? k.GetString() ?? "" : "",
-                    Family = e.TryGetProperty("family", out var fam) ? fam.GetString() : null,
-                    Level = e.TryGetProperty("level", out var lvl) && lvl.TryGetInt32(out var lvlInt) ? lvlInt : 0,
-                    AccentColor = e.TryGetProperty("accentColor", out var ac) ? ac.GetString() ?? "#0ea5e9" : "#0ea5e9"
-                };
-                return v;
+                FriendlyID = e.TryGetProperty("code", out var code) ? code.GetString() ?? "" : "",
+                Name = e.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "",
+                Tagline = e.TryGetProperty("tagline", out var tl) ? tl.GetString() ?? "" : "",
+                Kind = e.TryGetProperty("kind", out var k) ? k.GetString() ?? "" : "",
+                Family = e.TryGetProperty("family", out var fam) ? fam.GetString() : null,
+                Level = e.TryGetProperty("level", out var lvl) && lvl.TryGetInt32(out var lvlInt) ? lvlInt : 0,
+                AccentColor = e.TryGetProperty("accentColor", out var ac) ? ac.GetString() ?? "#0ea5e9" : "#0ea5e9"
             }).Where(v => !string.IsNullOrEmpty(v.FriendlyID)).ToList();
         }
         catch (Exception ex)

@@ -16,7 +16,7 @@ namespace TELTATRO.Agents.Client.Widget.Services;
 /// <summary>
 /// Chat API client for the hosted Agents Server backend.
 /// Communicates via the Agents Server's single-turn chat endpoint with agent code.
-/// Converts SSE events to the shared IChatAPIClient.OnEvent contract.
+/// Converts SSE events to the shared ChatStreamEvent contract of IChatAPIClient.SendMessage.
 /// </summary>
 public class AgentsChatAPIClient : ChatClientBase, IChatAPIClient, ISiteAssistantClient
 {

@@ -178,7 +178,7 @@ public class AgentsChatApiClient : IChatApiClient, IDisposable
 
             case "tool_start":
                 var toolName = root.TryGetProperty("toolName", out var tn) ? tn.GetString() : null;
-                var label = toolName is not null ? $"{toolName}" : "Thinking...";
+                var label = toolName ?? "Thinking...";
                 CurrentStatus = label;
                 await writer.WriteAsync(new ChatStreamEvent { Type = ChatStreamEventType.ToolStart, ToolName = toolName, Label = label }, ct);
                 // Each tool start produces two events, ToolStart followed by ToolExecuting with

@@ -60,7 +60,7 @@ public class BlockCatalogHttpClient : IBlockCatalogClient
         }
     }
 
-    // issue #409 (2026-07-10): "See more..." expander on the Prompt Blocks
+    // The "See more..." expander on the Prompt Blocks
     // accordion fetches full markdown body on demand. Any failure (network, 4xx,
     // empty skillCode) returns null so the caller can leave Content unset.
     public async Task<string?> GetSkillBody(string skillCode, CancellationToken ct = default)

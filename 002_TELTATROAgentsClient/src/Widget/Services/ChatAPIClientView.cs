@@ -8,7 +8,7 @@ namespace TELTATRO.Agents.Client.Widget.Services;
 
 /// <summary>
 /// Presents an <see cref="IChatAPIClient"/> as the <see cref="IAgentChatClient"/>
-/// an Agent Hive widget renders (issue #473). Every member is a pass-through —
+/// an Agent Hive widget renders. Every member is a pass-through —
 /// the concrete client already carries the widget's full surface.
 /// </summary>
 public sealed class ChatAPIClientView : IAgentChatClient, ISiteAssistantClient

@@ -14,7 +14,7 @@ namespace TELTATRO.Agents.Client.Widget.Services;
 /// Shared turn lifecycle and display history for chat-client implementations.
 /// Concrete clients own provider connectivity and response framing.
 ///
-/// Issue #214: messages are read on the UI thread while a turn runs on the thread
+/// Messages are read on the UI thread while a turn runs on the thread
 /// pool, so they sit behind a lock and are replaced as a whole rather than changed in place.
 /// </summary>
 public abstract class ChatClientBase : IAgentChatClient, IChatTurnControl, IStoppableChatClient, IChatTurnRetry
@@ -45,7 +45,7 @@ public abstract class ChatClientBase : IAgentChatClient, IChatTurnControl, IStop
     /// </summary>
     private int _screenVersion;
 
-    // issue #409: files of a turn whose request never reached the model. The
+    // Files of a turn whose request never reached the model. The
     // retried turn carries them again so they remain attached to the send.
     private IReadOnlyList<string> _retryFiles;
 
@@ -66,7 +66,7 @@ public abstract class ChatClientBase : IAgentChatClient, IChatTurnControl, IStop
     public string CurrentStatus { get; protected set; } = "";
     public string? CurrentConversationID { get; protected set; }
 
-    #region Lifecycle — #491
+    #region Lifecycle
 
     /// <summary>Set when the client is disposed; no turn state is published afterwards.</summary>
     public bool IsDisposed { get; private set; }
@@ -131,7 +131,7 @@ public abstract class ChatClientBase : IAgentChatClient, IChatTurnControl, IStop
         string? extraSystemContext = null, string? provider = null, string? voiceCode = null,
         CancellationToken cancellationToken = default)
     {
-        // issue #409: a Retry of an unsent turn repeats its attached files.
+        // A Retry of an unsent turn repeats its attached files.
         var retryFiles = Interlocked.Exchange(ref _retryFiles, null);
 
         // When unconfigured, the reader comes back already holding one error event and already
@@ -167,7 +167,7 @@ public abstract class ChatClientBase : IAgentChatClient, IChatTurnControl, IStop
     /// Runs one chat turn the way every client in this family does — a channel for the events, a run of
     /// <paramref name="runTurn"/> on the thread pool that reports each <see cref="ChatStreamEvent"/> to the
     /// view as the work is done, and an answer that is shown even when a different conversation is loaded
-    /// by then (issue #463). A subclass supplies only the part that differs between providers — what to
+    /// by then. A subclass supplies only the part that differs between providers — what to
     /// ask and how the answer comes back; everything above lives here, because a client that owns it is a
     /// client that can lose an answer.
     /// </summary>
@@ -286,7 +286,7 @@ public abstract class ChatClientBase : IAgentChatClient, IChatTurnControl, IStop
         }
     }
 
-    #region Stop — #491
+    #region Stop
 
     /// <inheritdoc />
     public Task StopCurrentTurn(System.Threading.CancellationToken cancellationToken = default)

@@ -10,7 +10,7 @@ namespace TELTATRO.Agents.Client.Widget.Services
     /// <summary>
     /// What the conversation CONTROLS on the chat engine need: reading the bound messages, the turn-in-flight state,
     /// sending with a cancellation token, managing conversations and clearing the bound transcript.
-    /// <see cref="Widget.AgentChatWidget"/> resolves the engine in THIS form, so the conversation layer runs on ANY
+    /// <see cref="Widget.ChatPanelView"/> resolves the engine in THIS form, so the conversation layer runs on ANY
     /// <c>IAgentChatClient</c> engine the host provides.
     /// </summary>
     public interface IAgentChatClient : IDisposable

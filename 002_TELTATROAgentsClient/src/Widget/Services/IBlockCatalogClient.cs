@@ -8,8 +8,8 @@ namespace TELTATRO.Agents.Client.Widget.Services
     /// <summary>
     /// The narrow client-side capability the agent-blocks browser tab needs, split out of
     /// <see cref="IChatAPIClient"/> (ISP) so embedders that don't host the tab aren't
-    /// forced to implement it. <see cref="AgentChatWidget"/>'s tab discovery checks whether
-    /// its resolved chat-API client implements this. Embedders that don't want the tab
+    /// forced to implement it. <see cref="ChatPanelView"/>'s tab discovery looks this up
+    /// as an optional service and shows the tab only when one is registered. Embedders that don't want the tab
     /// implement only IChatAPIClient.
     /// </summary>
     public interface IBlockCatalogClient

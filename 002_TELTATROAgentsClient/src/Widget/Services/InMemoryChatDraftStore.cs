@@ -4,7 +4,7 @@ using System.Collections.Concurrent;
 namespace TELTATRO.Agents.Client.Widget.Services;
 
 /// <summary>
-/// Process-lifetime <see cref="IChatDraftStore"/> (issue #474) — the Agent Hive default unless a host
+/// Process-lifetime <see cref="IChatDraftStore"/> — the Agent Hive default unless a host
 /// registers something durable. Concurrent because a turn can read the draft while the surface writes one.
 /// </summary>
 public sealed class InMemoryChatDraftStore : IChatDraftStore

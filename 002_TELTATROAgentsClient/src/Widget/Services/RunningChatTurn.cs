@@ -5,7 +5,7 @@ namespace TELTATRO.Agents.Client.Widget.Services;
 
 /// <summary>
 /// A turn's cancellation, and the signal that its run has ended. The two travel together because a new
-/// conversation may only start once the old one's request is draining (issue #491).
+/// conversation may only start once the old one's request is draining.
 /// </summary>
 internal sealed class RunningChatTurn
 {

@@ -25,7 +25,7 @@ internal sealed class ScreenBoundChannelWriter : ChannelWriter<ChatStreamEvent>
 	private readonly ChannelWriter<ChatStreamEvent> _inner;
 	private readonly Func<bool>                     _isOnScreen;
 
-	/// <summary>Latched on the first Error-type write, on screen or off — Pump's backstop check reads this instead of the channel's own (screen-gated) reader.</summary>
+	/// <summary>Latched on the first Error-type write, on screen or off — RunTurn's backstop check reads this instead of the channel's own (screen-gated) reader.</summary>
 	public bool SawError
 	{
 		get;
