@@ -3,7 +3,7 @@ namespace TELTATRO.Agents.Client.Widget
     /// <summary>
     /// Which icon family the widget and its built-in sub-components render their UI glyphs
     /// (the speech-bubble button, send/stop/edit/delete/etc.).
-    ///  - Font   : Font Awesome icon-font classes (<c>fa-solid fa-…</c>) — the original look.
+    ///  - Font   : Bootstrap Icons icon-font classes (<c>bi bi-…</c>) — the original look.
     ///  - Inline : inline SVG glyphs, no font dependency.
     ///
     /// The selection lives in host-agnostic [Parameter] state (not a [CascadingParameter]),

@@ -130,7 +130,7 @@ public class ChatMessageView : ComponentBase
         builder.CloseElement();
     };
 
-    private RenderFragment Body => __builder2 =>
+    private RenderFragment Body => builder =>
     {
         foreach (var part in EffectiveParts)
         {
@@ -138,45 +138,45 @@ public class ChatMessageView : ComponentBase
             // an error block.
             if (part.Kind == ChatMessagePartKind.Text)
             {
-                __builder2.AddContent(0, Prose(part.Text));
+                builder.AddContent(0, Prose(part.Text));
                 continue;
             }
 
             // Only live failures are shown as alerts.
-            __builder2.OpenComponent<ChatErrorBlock>(1);
-            __builder2.AddComponentParameter(2, "Title", BlockTitle(part));
-            __builder2.AddComponentParameter(3, "Text", part.Text);
-            __builder2.AddComponentParameter(4, "IsAlert", part.IsLive);
-            __builder2.AddComponentParameter(5, "OnRetry", RetryFor(part));
-            __builder2.CloseComponent();
+            builder.OpenComponent<ChatErrorBlock>(1);
+            builder.AddComponentParameter(2, "Title", BlockTitle(part));
+            builder.AddComponentParameter(3, "Text", part.Text);
+            builder.AddComponentParameter(4, "IsAlert", part.IsLive);
+            builder.AddComponentParameter(5, "OnRetry", RetryFor(part));
+            builder.CloseComponent();
         }
 
         // Every trailing part renders as an error block whatever its Kind. They come after all
         // body parts.
         foreach (var part in TrailingBlocks ?? [])
         {
-            __builder2.OpenComponent<ChatErrorBlock>(1);
-            __builder2.AddComponentParameter(2, "Title", BlockTitle(part));
-            __builder2.AddComponentParameter(3, "Text", part.Text);
-            __builder2.AddComponentParameter(4, "IsAlert", part.IsLive);
-            __builder2.AddComponentParameter(5, "OnRetry", RetryFor(part));
-            __builder2.CloseComponent();
+            builder.OpenComponent<ChatErrorBlock>(1);
+            builder.AddComponentParameter(2, "Title", BlockTitle(part));
+            builder.AddComponentParameter(3, "Text", part.Text);
+            builder.AddComponentParameter(4, "IsAlert", part.IsLive);
+            builder.AddComponentParameter(5, "OnRetry", RetryFor(part));
+            builder.CloseComponent();
         }
 
         // The caret comes after the trailing blocks, so it always ends the whole body. It is
         // aria-hidden so screen readers don't read out the "|".
         if (IsStreaming)
         {
-            __builder2.AddMarkupContent(6, "<span class=\"b3chat-cursor\" aria-hidden=\"true\">|</span>");
+            builder.AddMarkupContent(6, "<span class=\"b3chat-cursor\" aria-hidden=\"true\">|</span>");
         }
     };
 
-    private RenderFragment Prose(string text) => __builder2 =>
+    private RenderFragment Prose(string text) => builder =>
     {
         // Text without a copy fence skips the splitter and renders as plain Markdown.
         if (!text.Contains(":::", StringComparison.Ordinal))
         {
-            __builder2.AddContent(0, new MarkupString(Renderer.ToHtml(text)));
+            builder.AddContent(0, new MarkupString(Renderer.ToHtml(text)));
             return;
         }
 
@@ -186,14 +186,14 @@ public class ChatMessageView : ComponentBase
         {
             if (segment.IsCopy)
             {
-                __builder2.OpenComponent<CopyableBlock>(1);
-                __builder2.AddComponentParameter(2, "Title", segment.Title);
-                __builder2.AddComponentParameter(3, "Markdown", segment.Text);
-                __builder2.CloseComponent();
+                builder.OpenComponent<CopyableBlock>(1);
+                builder.AddComponentParameter(2, "Title", segment.Title);
+                builder.AddComponentParameter(3, "Markdown", segment.Text);
+                builder.CloseComponent();
             }
             else
             {
-                __builder2.AddContent(4, new MarkupString(Renderer.ToHtml(segment.Text)));
+                builder.AddContent(4, new MarkupString(Renderer.ToHtml(segment.Text)));
             }
         }
     };

@@ -60,7 +60,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
     private DotNetObjectReference<ChatPanelView>? _dotNetRef;
     private CancellationTokenSource? _cts;            // per-turn cancellation
     private int _trailingRenderPending; // coalescing flag: 0 = idle, 1 = pending
-    private TaskCompletionSource? _turnDone;          // each turn's own completion signal — WaitForRunningTurnAsync awaits this, never the shared source
+    private TaskCompletionSource? _turnDone;          // each turn's own completion signal — StopRunningReplyAndWait awaits this, never the shared source
     private bool _turnWasStopped;                     // transient: stream ended because the user clicked Stop
     private bool _turnFailed;                         // transient: stream ended with an error
     private bool _isStoppingPrevious; // a prior conversation's turn is still being confirmed stopped — block send so only the stopped-error banner shows
@@ -84,12 +84,12 @@ public partial class ChatPanelView : ComponentBase, IDisposable
     // Chat history popup is open (the "Chat History…" action button was clicked).
     private bool _showChatHistory;
 
-    // Issue-#9 escalation — the model the failed attempt actually used (so the EscalatePrompt names
-    // what fails rather than a generic "Sonnet") and the lock-model checkbox state.
+    // Escalation — the model the turn was escalated to (so the escalation bar names it rather
+    // than a generic "Sonnet") and the lock-model toggle state.
     private string? _escalatedModelName;
     private bool _lockModel;
 
-    // Issue-#9 watchdog — records the last time any stream Data event arrived so a watchdog timer
+    // Watchdog — records the last time any stream event arrived so a watchdog timer
     // can detect provider silence. The threshold is empirical (tune from telemetry).
     private DateTime _lastStreamActivity;
     /// <summary>
@@ -109,7 +109,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
     private IRunningTurnNotifier? _runningTurnNotifier;
 
     // How long the conversation switcher waits for the previous turn's cancellation to land before
-    // switching anyway (Client.md §17.4) — the cancel is fire-and-forget and a wedged stream never
+    // switching anyway — the cancel is fire-and-forget and a wedged stream never
     // acknowledges, so an unconfirmed stop must not block the switch indefinitely; the server still
     // lists the prior turn as Canceling until it really winds down.
     private const int StopWaitSeconds = 15;
@@ -126,26 +126,21 @@ public partial class ChatPanelView : ComponentBase, IDisposable
     private bool _attachWired;
     private bool _isDragHover;
 
-    private string? _pendingFocusID; // defers a clicked row's highlight to OnRestoreConversation; see HighlightRow
+    private string? _pendingFocusID; // element id to focus after the next render; OnAfterRenderAsync focuses it and clears the field
 
-    // Server pagination: the server replays at most this many chars per conversation slice;
-    // the local post-turn reload slices client-side.
+    // Attachment slices: a Server renderer's interop goes over the SignalR circuit, which limits
+    // message size; a local renderer (WebView or WebAssembly) takes large slices.
     private const int ServerSliceChars = 16384;
     /// <summary>
     /// 1048576 is 1024 × 1024 chars, which is 64 times ServerSliceChars (16384 = 16 × 1024), so one
-    /// local reload slice can span many server-sized slices.
+    /// local slice spans many server-sized slices.
     /// </summary>
     private const int LocalSliceChars = 1048576;
 
-    // Inline rename (#5): _namedID is the conversation whose text the picker currently shows — the
-    // click name at pick time, or Create's id once created; it gates the create/rename branching and
-    // survives a rename. _currentName is the NAME OF THE LOADED conversation (the rename baseline) —
-    // deliberately not _namedID: _namedID is seeded as the id and only becomes the name the next time
-    // the row list repopulates, so seeding the baseline from it handed a fresh-session first title
-    // the conversation id instead (TELTATRO.Agents.Client#12).
-    // _renamingID marks the row whose .conv-title label is being edited inline — the picker can be
-    // open without any row being edited. Blur AND Enter both reach DoRenameCurrentAsync; the
-    // _isRenamingRow flag makes exactly one of them actually fire, so Enter+blur never double-commits.
+    // Inline rename: _namedID is the conversation whose chosen name ReadChosenName last read, and
+    // _currentName is that name (null when it has none); _chosenName shows it only while _namedID
+    // is the shown conversation. _renamingID is the conversation whose name is being edited, and
+    // _isRenamingRow tells an edit in a history-list row from one on the shown conversation's title.
     // _renameProblem is a problem with the selected name, never a .status box.
     private string? _namedID;
     private string? _currentName;

@@ -454,8 +454,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
 
             ActiveChat.SetConversation(id, new List<Models.ChatMessage>()); _toolLog.Clear();
 
-            var conversations = await ActiveChat.ListConversations();
-            _conversations = conversations;
+            _conversations = await ActiveChat.ListConversations();
 
             CloseSidebar();
             StateHasChanged();
@@ -489,8 +488,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
 
             ActiveChat.SetConversation(id, messages); _toolLog.Clear();
 
-            var conversations = await ActiveChat.ListConversations();
-            _conversations = conversations;
+            _conversations = await ActiveChat.ListConversations();
 
             CloseSidebar();
             StateHasChanged();
@@ -517,8 +515,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
 
             await ActiveChat.DeleteConversation(id);
 
-            var conversations = await ActiveChat.ListConversations();
-            _conversations = conversations;
+            _conversations = await ActiveChat.ListConversations();
 
             StateHasChanged();
         }
@@ -729,7 +726,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
     };
 
     /// <summary>
-    ///     The editing form (ChatRenameForm.razor) for a conversation's name.
+    ///     The editing form (ChatRenameForm.cs) for a conversation's name.
     /// </summary>
     private RenderFragment RenameForm(string? chosenName) => builder =>
     {
@@ -862,8 +859,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
             // only while it is open.
             if (Mode == ChatPanelMode.FullPage)
             {
-                var conversations = await ActiveChat.ListConversations();
-                _conversations = conversations;
+                _conversations = await ActiveChat.ListConversations();
             }
             else if (_showChatHistory)
             {

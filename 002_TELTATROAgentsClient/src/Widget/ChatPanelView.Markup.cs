@@ -26,8 +26,8 @@ public partial class ChatPanelView : ComponentBase, IDisposable
     {
         __builder.OpenElement(0, "div");
         // Class flags that are off leave empty strings, so spaces can repeat. Example: theme
-        // "dark", mode "float", not business and transcript on gives "b3chat dark float
-        // b3chat-layout-transcript".
+        // "dark", mode Panel, not business and transcript on gives "b3chat b3chat-theme-dark
+        // b3chat-panel-mode  b3chat-layout-transcript".
         __builder.AddAttribute(1, "class", "b3chat " + (_themeClass) + " " + (_modeClass) + " " + (_isBusinessPersona ? "b3chat-business" : "") + " " + (_isTranscript ? "b3chat-layout-transcript" : ""));
         __builder.AddAttribute(2, "id", _rootID);
         // The reference is filled in when the element renders. It is still default until the first
@@ -84,8 +84,8 @@ public partial class ChatPanelView : ComponentBase, IDisposable
                     __builder.AddAttribute(27, "class", "b3chat-conv-title");
                     __builder.AddContent(28, conv.Title ?? "New Chat");
                     __builder.CloseElement();
-                    // Rename buttons appear only when a Renaming callback is supplied. The history
-                    // rows use the same rule.
+                    // Rename buttons appear only when Renaming is non-null, that is, when the chat
+                    // client can rename conversations. The history rows use the same rule.
                     if (Renaming != null)
                     {
                         __builder.OpenElement(29, "button");
@@ -785,7 +785,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
                 __builder.AddComponentParameter(420, "Title", loadBlock.Title);
                 __builder.AddComponentParameter(421, "Text", loadBlock.Text);
                 __builder.AddComponentParameter(422, "IsAlert", true);
-                __builder.AddComponentParameter(423, "OnRetry", EventCallback.Factory.Create(this, RetryLoadCallback));
+                __builder.AddComponentParameter(423, "OnRetry", RetryLoadCallback);
                 __builder.CloseComponent();
             }
             // The empty state needs both no messages and no active stream. The welcome view
@@ -924,7 +924,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
                 // orphan parts sit inside this value. The live streaming bubble below is outside
                 // it.
                 __builder.OpenComponent<CascadingValue<bool>>(498);
-                __builder.AddComponentParameter(499, "Name", "B3ChatRetryDisabled");
+                __builder.AddComponentParameter(499, "Name", ChatErrorBlock.RetryDisabledName);
                 __builder.AddComponentParameter(500, "Value", !CanSend);
                 __builder.AddComponentParameter(501, "ChildContent", (RenderFragment)((__builder2) => {
                     foreach (var msg in ActiveChat.DisplayMessages)
@@ -1281,7 +1281,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
                 __builder.AddAttribute(708, "aria-label", "Quick prompts");
                 // Only the first three prompts render as chips. The chip shows shortened text, and
                 // the full prompt stays available through title and aria-label.
-                foreach (var prompt in QuickPrompts.Take(3))
+                foreach (var prompt in QuickPrompts.Take(QuickPromptText.MaxChips))
                 {
                     __builder.OpenElement(709, "button");
                     __builder.AddAttribute(710, "type", "button");

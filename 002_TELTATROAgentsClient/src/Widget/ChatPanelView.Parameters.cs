@@ -400,16 +400,13 @@ namespace TELTATRO.Agents.Client.Widget
                 // an entry in the tool log.
                 try
                 {
-                    var conversations = await ActiveChat.ListConversations();
-                    _conversations = conversations;
-                    var models = await ActiveChat.LoadModels();
-                    _models = models;
+                    _conversations = await ActiveChat.ListConversations();
+                    _models = await ActiveChat.LoadModels();
                     var defaultModel = await ActiveChat.GetDefaultModel();
                     // A null default keeps whatever model is already selected.
                     if (defaultModel != null) _selectedModel = defaultModel;
 
-                    var skills = await ActiveChat.LoadSkills();
-                    _skills = skills;
+                    _skills = await ActiveChat.LoadSkills();
                 }
                 catch (Exception ex)
                 {
@@ -420,8 +417,7 @@ namespace TELTATRO.Agents.Client.Widget
             {
                 try
                 {
-                    var models = await ActiveChat.LoadModels();
-                    _models = models;
+                    _models = await ActiveChat.LoadModels();
                     var defaultModel = await ActiveChat.GetDefaultModel();
                     if (defaultModel != null) _selectedModel = defaultModel;
                 }
@@ -436,8 +432,7 @@ namespace TELTATRO.Agents.Client.Widget
             {
                 try
                 {
-                    var voices = await ActiveChat.LoadVoices(EnabledVoices);
-                    _voices = voices;
+                    _voices = await ActiveChat.LoadVoices(EnabledVoices);
                 }
                 catch { _voices = new List<VoiceInfo>(); }
             }
@@ -647,9 +642,8 @@ namespace TELTATRO.Agents.Client.Widget
         // clipboard helper. Shows a brief success tick after, then reverts.
         private async Task CopyChatToClipboard()
         {
-            var messages = ActiveChat.DisplayMessages;
             var sb = new StringBuilder();
-            foreach (var m in messages)
+            foreach (var m in ActiveChat.DisplayMessages)
             {
                 var who = m.Role == "user" ? "You" : "Assistant";
                 sb.Append(who).Append(":\n").Append(m.Content).Append("\n\n");

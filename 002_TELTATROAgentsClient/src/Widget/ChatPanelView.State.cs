@@ -70,8 +70,8 @@ public partial class ChatPanelView : ComponentBase, IDisposable
 	}
 
 	/// <summary>
-	/// Welcome actions shown by the <c>ChatPanel.WelcomeScreen</c> host component when
-	/// no host override is configured. Pure TELTATRO business lingo
+	/// Welcome actions shown on this panel's business welcome screen when
+	/// no host override (<c>WelcomeActions</c>) is configured. Pure TELTATRO business lingo
 	/// ("Update text on a page", "Change my contact info",
 	/// "Swap a photo on my site"). NEVER mentions agents / Claude / repos.
 	///
@@ -193,13 +193,13 @@ public partial class ChatPanelView : ComponentBase, IDisposable
 
 	/// <summary>Bounded set of a turn's files/images captured at submit (keyed by the reference identity of its
 	/// message part) so a failed turn's Retry re-sends THEM too, not just the message text plus full history. Kept small:
-	/// fileReference + image payloads repeat on every turn (linear context cost per the files-and-images spec), so
+	/// fileReference + image payloads repeat on every turn (linear context cost), so
 	/// this is a convenience for the most recent failed turns; an entry evicted before its user clicks Retry re-sends
 	/// text + history only.</summary>
 	private readonly Dictionary<ChatMessagePart, RetryableTurn> _retryTurns = new(ReferenceEqualityComparer.Instance);
 
-	/// <summary>Per-turn retry payload. extraSystemContext = the appended Page-defaults marker (if any); files = raw
-	/// fileReference UUID strings; messages = the full (grown) conversation history snapshot the user turn was sent with.</summary>
+	/// <summary>Per-turn retry payload. ExtraSystemContext = the appended Page-defaults marker (if any); AttachedFiles = raw
+	/// fileReference UUID strings; Messages = the full (grown) conversation history snapshot the user turn was sent with.</summary>
 	private sealed record RetryableTurn(string Text, string ExtraSystemContext, IReadOnlyList<string> AttachedFiles, IReadOnlyList<ChatMessage> Messages);
 
 	// Left sidebar: conversation history.
@@ -230,7 +230,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
 	private List<BlockInfo> _blockCatalogItems = new();
 	private List<ConversationInfo> _panelConversations = new();
 
-	/// <summary>Per-view attachment ingestion (files-and-images spec): the pending attachments ledger, options
+	/// <summary>Per-view attachment ingestion: the pending attachments ledger, options
 	/// built from THIS host's AttachmentLimits, and the unread banner.</summary>
 	private readonly ChatAttachmentIntake _intake = new();
 

@@ -843,10 +843,10 @@ namespace TELTATRO.Agents.Client.Widget
         {
             // A single deadline covers both the stop and the wait for the turn to end, so the
             // whole call is bounded at 15 seconds.
-            var giveUpAt = DateTime.UtcNow.AddSeconds(15);
+            var giveUpAt = DateTime.UtcNow.AddSeconds(StopWaitSeconds);
             if (_turnControl != null)
             {
-                using var stopTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                using var stopTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(StopWaitSeconds));
                 try
                 {
                     await _turnControl.StopForNewChat(stopTimeout.Token);

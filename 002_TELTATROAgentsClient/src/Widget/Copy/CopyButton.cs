@@ -36,11 +36,11 @@ __builder.OpenElement(0, "button");
 __builder.AddAttribute(1, "type", "button");
 __builder.AddAttribute(2, "class", "b3chat-copy-action");
 __builder.AddAttribute(3, "aria-label", AccessibleName);
-__builder.AddAttribute(4, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(Click)));
+__builder.AddAttribute(4, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this, Click));
 __builder.OpenComponent<ChatIcon>(5);
-__builder.AddComponentParameter(6, "Name", (object)(string) ("Copy"));
-__builder.AddComponentParameter(7, "Set", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ChatIconSet>(ChatIconSet.Inline));
-__builder.AddComponentParameter(8, "CssClass", (object)(string) ("b3chat-copy-icon"));
+__builder.AddComponentParameter(6, "Name", "Copy");
+__builder.AddComponentParameter(7, "Set", ChatIconSet.Inline);
+__builder.AddComponentParameter(8, "CssClass", "b3chat-copy-icon");
 __builder.CloseComponent();
 if (_state == CopyState.Copied)
 {

@@ -35,8 +35,8 @@ __builder.AddMarkupContent(7, "\n        ");
 __builder.OpenComponent<CopyButton>(8);
 // The button gets the Markdown source, not the rendered HTML, and reads it through a delegate when
 // clicked.
-__builder.AddComponentParameter(9, "Text", (object)(Func<string>) (() => Markdown));
-__builder.AddComponentParameter(10, "AccessibleName", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("Copy " + DisplayTitle));
+__builder.AddComponentParameter(9, "Text", (Func<string>)(() => Markdown));
+__builder.AddComponentParameter(10, "AccessibleName", "Copy " + DisplayTitle);
 __builder.CloseComponent();
 __builder.CloseElement();
 __builder.AddMarkupContent(11, "\n    ");

@@ -31,7 +31,7 @@ public class BlockInfo
 	/// <summary>
 	/// Skill-progress key for this block's corpus slice — identifies the
 	/// skill a slice belongs to; not block-specific. See
-	/// <see cref="IBlockCatalogClient"/> for its default derivation.
+	/// <see cref="Services.BlockCatalogHttpClient"/> for its default derivation.
 	/// </summary>
 	public string SkillFile {get; set;} = "";
 

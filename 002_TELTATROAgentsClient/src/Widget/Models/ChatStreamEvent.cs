@@ -16,18 +16,18 @@ public class ChatStreamEvent
 	public ChatStreamEventType		Type		{get; set;}
 
 	/// <summary>
-	/// Optional pre-formatted display label (Type == Start).
+	/// Optional pre-formatted display label (Type == ToolStart and Type == ToolExecuting).
 	/// </summary>
 	public string	Label		{get; set;}
 
-	/// <summary>Model text fragment (Type == Content) or tool call argument fragment (ToolArgs).</summary>
+	/// <summary>Model text fragment (Type == Text) or report data (Type == CARReportData).</summary>
 	public string	Content		{get; set;} = "";
 
 	/// <summary>Tool that emitted this event; null or empty when not known.</summary>
 	public string	ToolName	{get; set;}
 
-	/// <summary>Tool call success/failure — present on Type == ToolEnd and Type == ToolOut.</summary>
-	public System.Nullable<bool>	Success	{get; set;}
+	/// <summary>Tool call success/failure — present on Type == ToolResult.</summary>
+	public bool?	Success	{get; set;}
 
 	/// <summary>Failure diagnostic (Type == Error); may be empty.</summary>
 	public string	ErrorMessage	{get; set;}
@@ -40,12 +40,12 @@ public class ChatStreamEvent
 	public bool	IsRetryable	{get; set;}
 
 	/// <summary>
-	/// Optional container identifier (Type == Start).
+	/// Optional container identifier (Type == Restart and Type == ContainerAction).
 	/// </summary>
 	public string Container {get; set;}
 
 	/// <summary>
-	/// Optional action echo (Type == Start).
+	/// Optional action echo (Type == ContainerAction).
 	/// </summary>
 	public string	Action	{get; set;}
 
@@ -53,16 +53,16 @@ public class ChatStreamEvent
 	/// Tool-call iteration count — present on Type == Done, Type == Error
 	/// and Type == Continue.
 	/// </summary>
-	public System.Nullable<int>		Iterations	{get; set;}
+	public int?		Iterations	{get; set;}
 
 	/// <summary>
-	/// Model the upcoming iteration switches from (Type == Continue); null
+	/// Model the upcoming iteration switches from (Type == ModelSwitch); null
 	/// when not set.
 	/// </summary>
 	public string	From	{get; set;}
 
 	/// <summary>
-	/// Model the upcoming iteration switches to (Type == Continue); null
+	/// Model the upcoming iteration switches to (Type == ModelSwitch); null
 	/// when not set.
 	/// </summary>
 	public string	To	{get; set;}
