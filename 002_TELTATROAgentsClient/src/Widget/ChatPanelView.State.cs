@@ -126,7 +126,7 @@ public partial class ChatPanelView : ComponentBase, IDisposable
 	private const int ApprovalCueTailChars = 300;
 
 	private string _autoReloadStatus = "";
-	/// <summary>Current required action (Refresh/Reboot).</summary>
+	/// <summary>Current required action (none, refresh or publish).</summary>
 	private string _requiredAction = "none";
 	private string _lastRequiredAction = "refresh";
 

@@ -35,8 +35,8 @@ namespace TELTATRO.Agents.Client.Widget
                 _dotNetRef = DotNetObjectReference.Create(this);
             }
 
-            // Name change persisted by Settings — pick it up on this render
-            // before anything below renders the persona title.
+            // The shown conversation's chosen name — pick it up on this render
+            // before anything below renders the title.
             ReadChosenName();
 
             // Attachment wiring before anything else: the picker input exists
